@@ -8,8 +8,6 @@ using System.Xml.Xsl;
 using Syvirix.WSImagenes;
 using System.Configuration;
 
-using Syvirix.DAL.BusinessObjects.SyviRix.Entity;
-using Syvirix.Criptografia;
 
 namespace Syvirix.WSImagenes
 {
