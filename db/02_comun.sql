@@ -43,6 +43,51 @@ CREATE TABLE IF NOT EXISTS CFG_LlaveCentral (
   Activo BIT NOT NULL DEFAULT 1
 );
 
+-- Document types of each expediente type (ExpID), as a tree (TipoDocPID: the parent type, NULL
+-- for the root, the case document); Tabla: the table that holds the type's own fields
+-- (filled through WSI_InsDoc<TipoDocumentoID>).
+CREATE TABLE IF NOT EXISTS CFG_TipoDocumento (
+  TipoDocumentoID INT NOT NULL PRIMARY KEY,
+  ExpID INT NOT NULL,
+  Descripcion VARCHAR(200) NOT NULL,
+  TipoDocPID INT NULL,
+  Orden INT NOT NULL DEFAULT 0,
+  Tabla VARCHAR(100) NULL,
+  Activo BIT NOT NULL DEFAULT 1
+);
+
+-- Fields (metadata) of each document type; EsLlave marks the field that keys a case.
+CREATE TABLE IF NOT EXISTS CFG_CamposTipoDocumento (
+  TipoDocumentoID INT NOT NULL,
+  CampoID INT NOT NULL,
+  Nombre VARCHAR(100) NOT NULL,
+  Descripcion VARCHAR(200) NULL,
+  TipoDato INT NOT NULL DEFAULT 7,
+  Longitud INT NOT NULL DEFAULT 50,
+  EsLlave BIT NOT NULL DEFAULT 0,
+  Obligatorio BIT NOT NULL DEFAULT 0,
+  Orden INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (TipoDocumentoID, CampoID)
+);
+
+-- Workflow instances: one per case document (Llave = DocID) in a workflow (FlujoID), in a state.
+CREATE TABLE IF NOT EXISTS TK_Instancia (
+  InstanciaID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  FlujoID INT NOT NULL,
+  EstadoID INT NOT NULL,
+  Llave BIGINT NOT NULL,
+  ExpID BIGINT NULL,
+  Tipo INT NOT NULL DEFAULT 0,
+  UsrID VARCHAR(50) NULL,
+  GrupoID VARCHAR(50) NULL,
+  Observaciones VARCHAR(1000) NULL,
+  TerminalIP VARCHAR(50) NULL,
+  FechaAlta DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  FechaEstado DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  UsrReserva VARCHAR(50) NULL,
+  FechaReserva DATETIME NULL
+);
+
 DELIMITER //
 
 CREATE OR REPLACE PROCEDURE CFG_GETLLAVECENTRAL()
