@@ -123,10 +123,10 @@ namespace Syvirix.WSImagenes
                 {
 
                     // Get pixel value
-                    byte mValue = sourceBuffer[sourceIndex + 1];
+                    byte mValue = sourceBuffer[sourceIndex];
 
                     // Calculate total (ATTN: Max 765)
-                    pixelTotal = mValue + sourceBuffer[sourceIndex + 2] + sourceBuffer[sourceIndex + 3];
+                    pixelTotal = mValue + sourceBuffer[sourceIndex + 1] + sourceBuffer[sourceIndex + 2];
 
                     // Test threshold
                     if (pixelTotal > threshold)
