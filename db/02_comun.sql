@@ -90,10 +90,12 @@ CREATE TABLE IF NOT EXISTS TK_Instancia (
 
 DELIMITER //
 
+-- The active keys, newest first: callers take the first row of the CifradoID they need
+-- (column added by db/04_contesta.sql).
 CREATE OR REPLACE PROCEDURE CFG_GETLLAVECENTRAL()
 BEGIN
-  SELECT l.LlaveID, l.PublicKey, l.Keypair FROM CFG_LlaveCentral l
-   WHERE l.Activo = 1 ORDER BY l.LlaveID DESC LIMIT 1;
+  SELECT l.LlaveID, l.PublicKey, l.Keypair, l.CifradoID FROM CFG_LlaveCentral l
+   WHERE l.Activo = 1 ORDER BY l.LlaveID DESC;
 END //
 
 -- The device asked for, if active.
