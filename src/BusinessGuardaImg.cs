@@ -128,10 +128,10 @@ namespace Syvirix.WSImagenes
 
 
         /// <summary>
-        /// Joins the trimmed "Mascara" column of every row returned for the "LoteCFG" property, in
-        /// row order. No rows gives an empty string.
+        /// Joins the trimmed "Mascara" column of every row returned for the property (such as
+        /// "LoteCFG"), in row order. No rows gives an empty string.
         /// </summary>
-        private string GetMascara()
+        internal string GetMascara(string sPropiedad)
         {
             List<DbParameter> paramList = new List<DbParameter>();
             try
@@ -140,7 +140,7 @@ namespace Syvirix.WSImagenes
                 DataSet ds = new DataSet();
                 if (BDbProvider == "System.Data.SqlClient")
                 {
-                    CDataAddParam.AddParametro(ref paramList, "LoteCFG", "sPropiedad", ParameterDirection.Input, DbType.String);
+                    CDataAddParam.AddParametro(ref paramList, sPropiedad, "sPropiedad", ParameterDirection.Input, DbType.String);
                 }
 
                 ds = CDataAccessLayer.ExecuteDataSet(ResourceProcedure.WSI_SP_INFOLOTE, paramList, BDbProvider, BConnectionString);
