@@ -157,7 +157,7 @@ namespace BusinessWsImagenes.Tests
         {
             Db.Sql("REPLACE INTO Dispositivos (DevNoID, Descripcion, RutaFis, Capacidadmax, EspacioUsado, Activo) VALUES " +
                    "(5001, 'd5001', '/tmp/d5001', 1000, 900, 1), (5002, 'd5002', '/tmp/d5002', 1000, 0, 0)");
-            Db.Sql("REPLACE INTO Lotes (LoteID, ProyectoID, DevNoID) VALUES ('2026001L5001', @p0, 5001)", ExpId);
+            Db.Sql("REPLACE INTO Lotes (LoteID, ProyectoID, DevNoID, Version, Ruta) VALUES ('2026001L5001', @p0, 5001, 2, 'r')", ExpId);
             BusinessDispositivo dispositivo = new BusinessDispositivo(Db.Provider, Db.Connection);
 
             Assert.Equal("/tmp/d5001", dispositivo.HSM_GetDispositivoDisponible(5001, 100)["RutaFis"]);
