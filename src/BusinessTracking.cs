@@ -863,9 +863,9 @@ namespace Syvirix.WSImagenes
 
                 DataSet dsflujos = CDataAccessLayer.ExecuteDataSet(ResourceProcedure.TK_OBTIENE_FLUJOS, lParametros, this.BDbProvider, this.BConnectionString);
 
-                // Only the size of the array comes from the query; the elements are never filled,
-                // so every entry is null.
                 wflujos = new string[dsflujos.Tables[0].Rows.Count];
+                for (int i = 0; i < wflujos.Length; i++)
+                    wflujos[i] = dsflujos.Tables[0].Rows[i]["Nombre"].ToString();
             }
             catch (Exception ex)
             {
