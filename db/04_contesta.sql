@@ -11,13 +11,9 @@ ALTER TABLE DigitalizaMain ADD COLUMN IF NOT EXISTS ExtID INT NULL;
 ALTER TABLE CFG_TipoDocumento ADD COLUMN IF NOT EXISTS Separador BIT NOT NULL DEFAULT 0;
 ALTER TABLE CFG_TipoDocumento ADD COLUMN IF NOT EXISTS TipoDocIdGrupo INT NULL;
 
--- The value of each field (CFG_CamposTipoDocumento) of a document.
-CREATE TABLE IF NOT EXISTS DocCampoValor (
-  DocID BIGINT NOT NULL,
-  CampoID INT NOT NULL,
-  Valor VARCHAR(500) NULL,
-  PRIMARY KEY (DocID, CampoID)
-);
+-- A document's field values are in its type's table (CFG_TipoDocumento.Tabla: DocID and a
+-- column per field, named as CFG_CamposTipoDocumento.Nombre).
+DROP TABLE IF EXISTS DocCampoValor;
 
 DELIMITER //
 
@@ -42,18 +38,24 @@ END //
 -- workflow instance of group Grupo (in state EdoTracking, unless NULL).
 CREATE OR REPLACE PROCEDURE OBTENEXPEDIENTEXLLAVEXEDOTRACKING(IN TipoDocID INT, IN Llave TEXT, IN ExpID SMALLINT, IN Grupo INT, IN EdoTracking BIGINT)
 BEGIN
-  DECLARE caso BIGINT;
-  SELECT d.DocID INTO caso FROM DigitalizaMain d
-    JOIN DocCampoValor v ON v.DocID = d.DocID
-    JOIN CFG_CamposTipoDocumento c ON c.TipoDocumentoID = d.TipoDocumentoID AND c.CampoID = v.CampoID AND c.EsLlave = 1
-   WHERE d.TipoDocumentoID = TipoDocID AND d.ProyectoID = ExpID
-     AND EXISTS (SELECT 1 FROM TK_Instancia i WHERE i.Llave = d.DocID AND i.GrupoID = Grupo
-                   AND (EdoTracking IS NULL OR i.EstadoID = EdoTracking))
-   GROUP BY d.DocID
-  HAVING GROUP_CONCAT(CONCAT(c.Nombre, '=', IF(c.TipoDato = 1, v.Valor, CONCAT('[', v.Valor, ']')))
-                      ORDER BY c.Orden, c.CampoID SEPARATOR '|') = Llave
-   ORDER BY d.DocID DESC LIMIT 1;
-  CALL CONTESTA_DOCSEXPEDIENTE(caso);
+  DECLARE tabla VARCHAR(100);
+  DECLARE llaves TEXT;
+  SELECT t.Tabla INTO tabla FROM CFG_TipoDocumento t WHERE t.TipoDocumentoID = TipoDocID;
+  SELECT GROUP_CONCAT(CONCAT('CONCAT(', QUOTE(CONCAT(c.Nombre, '=', IF(c.TipoDato = 1, '', '['))), ', v.`',
+                             REPLACE(c.Nombre, '`', ''), '`, ', QUOTE(IF(c.TipoDato = 1, '', ']')), ')')
+                      ORDER BY c.Orden, c.CampoID SEPARATOR ', ') INTO llaves
+    FROM CFG_CamposTipoDocumento c WHERE c.TipoDocumentoID = TipoDocID AND c.EsLlave = 1;
+  SET @wsi_caso = NULL;
+  IF tabla <> '' AND llaves IS NOT NULL THEN
+    SET @wsi_sql = CONCAT('SELECT d.DocID INTO @wsi_caso FROM DigitalizaMain d JOIN `', REPLACE(tabla, '`', ''), '` v ON v.DocID = d.DocID',
+                          ' WHERE d.TipoDocumentoID = ? AND d.ProyectoID = ? AND CONCAT_WS(''|'', ', llaves, ') = ?',
+                          ' AND EXISTS (SELECT 1 FROM TK_Instancia i WHERE i.Llave = d.DocID AND i.GrupoID = ?',
+                          ' AND (? IS NULL OR i.EstadoID = ?)) ORDER BY d.DocID DESC LIMIT 1');
+    PREPARE busca FROM @wsi_sql;
+    EXECUTE busca USING TipoDocID, ExpID, Llave, Grupo, EdoTracking, EdoTracking;
+    DEALLOCATE PREPARE busca;
+  END IF;
+  CALL CONTESTA_DOCSEXPEDIENTE(@wsi_caso);
 END //
 
 CREATE OR REPLACE PROCEDURE OBTENEXPEDIENTEXLLAVE(IN TipoDocID INT, IN Llave TEXT, IN ExpID SMALLINT, IN Grupo INT)
@@ -66,28 +68,47 @@ END //
 CREATE OR REPLACE PROCEDURE OBTENEXPEDIENTEXMETADOCID(IN DocId BIGINT, IN Grupo INT, IN Campo VARCHAR(100), IN Valor VARCHAR(500))
 BEGIN
   DECLARE caso BIGINT;
+  DECLARE tabla, columna VARCHAR(100);
   WITH RECURSIVE arriba AS (
     SELECT d.DocID, d.DocPID, 0 AS n FROM DigitalizaMain d WHERE d.DocID = DocId
     UNION ALL SELECT p.DocID, p.DocPID, a.n + 1 FROM DigitalizaMain p JOIN arriba a ON p.DocID = a.DocPID)
   SELECT a.DocID INTO caso FROM arriba a JOIN DigitalizaMain d ON d.DocID = a.DocID
     JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID
    WHERE t.TipoDocPID IS NULL ORDER BY a.n LIMIT 1;
-  IF NOT EXISTS (SELECT 1 FROM DigitalizaMain d JOIN DocCampoValor v ON v.DocID = d.DocID
-                   JOIN CFG_CamposTipoDocumento c ON c.TipoDocumentoID = d.TipoDocumentoID AND c.CampoID = v.CampoID
-                  WHERE d.DocID = DocId AND c.Nombre = Campo AND v.Valor = Valor)
-     OR NOT EXISTS (SELECT 1 FROM TK_Instancia i WHERE i.Llave = caso AND i.GrupoID = Grupo) THEN
+  SELECT t.Tabla, c.Nombre INTO tabla, columna FROM DigitalizaMain d
+    JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID
+    JOIN CFG_CamposTipoDocumento c ON c.TipoDocumentoID = d.TipoDocumentoID AND c.Nombre = Campo
+   WHERE d.DocID = DocId;
+  SET @wsi_hay = 0;
+  IF tabla <> '' THEN
+    SET @wsi_sql = CONCAT('SELECT COUNT(*) INTO @wsi_hay FROM `', REPLACE(tabla, '`', ''), '` v WHERE v.DocID = ? AND v.`',
+                          REPLACE(columna, '`', ''), '` = ?');
+    PREPARE busca FROM @wsi_sql;
+    EXECUTE busca USING DocId, Valor;
+    DEALLOCATE PREPARE busca;
+  END IF;
+  IF @wsi_hay = 0 OR NOT EXISTS (SELECT 1 FROM TK_Instancia i WHERE i.Llave = caso AND i.GrupoID = Grupo) THEN
     SET caso = NULL;
   END IF;
   CALL CONTESTA_DOCSEXPEDIENTE(caso);
 END //
 
--- The DocID (first column) of the case whose key field holds Folio.
+-- The DocID (first column) of the case whose key field holds Folio, read from each type's table.
 CREATE OR REPLACE PROCEDURE GET_DOCIDXEXP(IN Folio VARCHAR(100))
 BEGIN
-  SELECT v.DocID FROM DocCampoValor v JOIN DigitalizaMain d ON d.DocID = v.DocID
-    JOIN CFG_CamposTipoDocumento c ON c.TipoDocumentoID = d.TipoDocumentoID AND c.CampoID = v.CampoID
-   WHERE c.EsLlave = 1 AND v.Valor = Folio
-   ORDER BY v.DocID DESC LIMIT 1;
+  DECLARE vSql TEXT;
+  SET SESSION group_concat_max_len = 65535;
+  SELECT GROUP_CONCAT(CONCAT('SELECT v.DocID, v.`', k.COLUMN_NAME, '` AS Valor FROM `', t.Tabla, '` v JOIN DigitalizaMain d',
+                             ' ON d.DocID = v.DocID AND d.TipoDocumentoID = ', t.TipoDocumentoID) SEPARATOR ' UNION ALL ')
+    INTO vSql
+    FROM CFG_TipoDocumento t
+    JOIN CFG_CamposTipoDocumento c ON c.TipoDocumentoID = t.TipoDocumentoID AND c.EsLlave = 1
+    JOIN information_schema.COLUMNS k ON k.TABLE_SCHEMA = DATABASE() AND k.TABLE_NAME = t.Tabla AND k.COLUMN_NAME = c.Nombre;
+  SET @wsi_sql = CONCAT('SELECT u.DocID FROM (', COALESCE(vSql, 'SELECT NULL AS DocID, NULL AS Valor FROM DUAL WHERE FALSE'),
+                        ') u WHERE u.Valor = ? ORDER BY u.DocID DESC LIMIT 1');
+  PREPARE busca FROM @wsi_sql;
+  EXECUTE busca USING Folio;
+  DEALLOCATE PREPARE busca;
 END //
 
 DELIMITER ;

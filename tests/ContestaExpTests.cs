@@ -26,10 +26,11 @@ namespace BusinessWsImagenes.Tests
 
         public ContestaExpTests()
         {
-            Db.Sql("DELETE v FROM DocCampoValor v JOIN DigitalizaMain d ON d.DocID = v.DocID WHERE d.ProyectoID = @p0", ExpId);
+            Db.Sql("CREATE TABLE IF NOT EXISTS TD4001 (DocID BIGINT PRIMARY KEY, Cliente INT, Folio VARCHAR(20)); DELETE FROM TD4001;" +
+                   "CREATE TABLE IF NOT EXISTS TD4002 (DocID BIGINT PRIMARY KEY, Nota VARCHAR(50)); DELETE FROM TD4002");
             Db.Sql("DELETE FROM TK_Instancia WHERE ExpID = @p0; DELETE FROM DigitalizaMain WHERE ProyectoID = @p0", ExpId);
             Db.Sql("DELETE FROM CFG_CamposTipoDocumento WHERE TipoDocumentoID BETWEEN 4000 AND 4999; DELETE FROM CFG_TipoDocumento WHERE TipoDocumentoID BETWEEN 4000 AND 4999");
-            Db.Sql("INSERT INTO CFG_TipoDocumento (TipoDocumentoID, ExpID, Descripcion, TipoDocPID, Separador, TipoDocIdGrupo) VALUES (4001, @p0, 'Caso', NULL, 0, NULL), (4002, @p0, 'Hoja', 4001, 0, 4090), (4003, @p0, 'Separador', 4001, 1, NULL)", ExpId);
+            Db.Sql("INSERT INTO CFG_TipoDocumento (TipoDocumentoID, ExpID, Descripcion, TipoDocPID, Separador, TipoDocIdGrupo, Tabla) VALUES (4001, @p0, 'Caso', NULL, 0, NULL, 'TD4001'), (4002, @p0, 'Hoja', 4001, 0, 4090, 'TD4002'), (4003, @p0, 'Separador', 4001, 1, NULL, NULL)", ExpId);
             Db.Sql("INSERT INTO CFG_CamposTipoDocumento (TipoDocumentoID, CampoID, Nombre, TipoDato, EsLlave, Orden) VALUES (4001, 1, 'Cliente', 1, 1, 1), (4001, 2, 'Folio', 2, 1, 2), (4002, 1, 'Nota', 2, 0, 1)");
 
             // Central keys made here, one per CifradoID, and the plain bytes encrypted with each.
@@ -51,7 +52,7 @@ namespace BusinessWsImagenes.Tests
             separador = Doc(4003, caso, null, 0);
             Db.Sql("UPDATE DigitalizaMain SET ExtID = 2 WHERE DocID = @p0", hoja);
             Db.Sql("UPDATE DigitalizaMain SET ErrorID = 3 WHERE DocID = @p0", Doc(4002, caso, Path.Combine(dir, "borrado.pdf"), 0));
-            Db.Sql("INSERT INTO DocCampoValor VALUES (@p0, 1, '77'), (@p0, 2, 'F-4000'), (@p1, 1, 'firmada')", caso, hoja);
+            Db.Sql("INSERT INTO TD4001 VALUES (@p0, 77, 'F-4000'); INSERT INTO TD4002 VALUES (@p1, 'firmada')", caso, hoja);
             Db.Sql("INSERT INTO TK_Instancia (FlujoID, EstadoID, Llave, ExpID, GrupoID) VALUES (1, @p0, @p1, @p2, @p3)", Estado, caso, ExpId, Grupo);
         }
 
