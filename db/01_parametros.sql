@@ -172,7 +172,9 @@ END //
 
 DELIMITER ;
 
+-- Settings: whether batches are split into valija cases (BusinessSeparaLotes reads it).
 -- Example data: client 1 and the image extensions (the example program reads them).
 USE wsimagenes;
+INSERT IGNORE INTO CFG_CatParametros VALUES ('UsaValija', '0');
 INSERT IGNORE INTO CFG_CfgCliente VALUES (1, 'CfgFolio', '1'), (1, 'UsaValija', '0');
 INSERT IGNORE INTO CFG_Extension VALUES (1, '.tif', NULL, 10240, 1), (2, '.pdf', NULL, 20480, 1);
