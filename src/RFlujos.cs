@@ -29,6 +29,7 @@ namespace Syvirix.WSImagenes
         private int _GrupoAdminID;
         private string _IP;
         private string _UsrID;
+        private string _ConnectionString;
 
 
         private BusinessHSM _pBD;
@@ -45,12 +46,16 @@ namespace Syvirix.WSImagenes
         /// <summary>
         /// Constructor de la clase
         /// </summary>
-        public RFlujos()
+        /// <param name="sConnectionString">Cadena de conexión (el proveedor es el appSetting DbProvider).</param>
+        public RFlujos(string sConnectionString)
         {
             
             _FlujoIDExpDig = 2; //Flujo de Recepción de Expedientes Digitales (ID GenFlujos)
             _FlujoIDExpNDig = 3; //Flujo de Recepción de Expedientes No Digitales (ID GenFlujos)
             SIRHDestino = System.Configuration.ConfigurationManager.AppSettings["TKF_SIRHDestino"].ToString();
+            _ConnectionString = sConnectionString;
+            _pBD = new BusinessHSM(ConfigurationManager.AppSettings["DbProvider"], sConnectionString);
+            _pTR = new BusinessTracking(sConnectionString);
         }
 
         public string ObtieneIdTipoEsp(int[] tiposExpId)
@@ -160,6 +165,7 @@ namespace Syvirix.WSImagenes
         public string CreaFolio( int xExpID)
         {
             DataSet dsFolio = new DataSet();
+            dsFolio.Merge(new BusinessValija(ConfigurationManager.AppSettings["DbProvider"], _ConnectionString).FolioExpediente(_UsrID, xExpID, FechaBD(DateTime.Now), xExpID));
 
             return Convert.ToString(dsFolio.Tables[0].Rows[0][0]);
         }
