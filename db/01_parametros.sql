@@ -133,15 +133,15 @@ CREATE TABLE IF NOT EXISTS Subproducto (
   SIRHDestinoDigital INT NOT NULL,
   SIRHDestinoFisico INT NOT NULL,
   NombreSIRHDestinoFisico VARCHAR(200) NULL,
-  EsDigitalizado BIT NOT NULL,
-  EsLote BIT NOT NULL,
+  EsDigitalizado BOOLEAN NOT NULL,
+  EsLote BOOLEAN NOT NULL,
   NombreFolioLlave VARCHAR(100) NULL
 );
 
 -- Case folios handed out, one per request.
 CREATE TABLE IF NOT EXISTS Folio (
   FolioID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  UsrID VARCHAR(50) NOT NULL,
+  UsrID VARCHAR(50) NULL,
   ExpID INT NOT NULL,
   Fecha VARCHAR(30) NOT NULL,
   TipoExpID INT NOT NULL,
@@ -165,7 +165,7 @@ END //
 CREATE OR REPLACE PROCEDURE FolioExpediente(IN UsrID VARCHAR(50), IN ExpID INT, IN Fecha VARCHAR(30), IN TipoExpID INT)
 BEGIN
   INSERT INTO Folio (UsrID, ExpID, Fecha, TipoExpID) VALUES (UsrID, ExpID, Fecha, TipoExpID);
-  UPDATE Folio f SET f.Folio = CONCAT(LPAD(f.ExpID, 4, '0'), '-', LPAD(f.FolioID, 8, '0'))
+  UPDATE Folio f SET f.Folio = CONCAT(f.ExpID, '-', LPAD(f.FolioID, 8, '0'))
    WHERE f.FolioID = LAST_INSERT_ID();
   SELECT f.Folio, f.FolioID FROM Folio f WHERE f.FolioID = LAST_INSERT_ID();
 END //

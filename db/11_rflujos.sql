@@ -23,10 +23,3 @@ BEGIN
 END //
 
 DELIMITER ;
-
--- RFlujos knows no user: its folios are asked for with none.
-ALTER TABLE TKF.Folio MODIFY COLUMN UsrID VARCHAR(50) NULL;
-
--- The subproduct flags come back as booleans (MariaDB's BIT would read as a number), as
--- RFlujos.ObtieneESubproducto reads them.
-ALTER TABLE TKF.Subproducto MODIFY COLUMN EsDigitalizado BOOLEAN NOT NULL, MODIFY COLUMN EsLote BOOLEAN NOT NULL;
