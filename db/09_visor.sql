@@ -1,0 +1,183 @@
+-- Jobs 23 and 24: the viewer (BusinessVisor, BusinessTiposDoc; they stop at the licence check, but
+-- their procedures are complete) and storage paths and history (BusinessHSMTool).
+USE wsimagenes;
+
+-- A document's encryption (0: none; else the algorithm, see BusinessSecurity) and file extension.
+ALTER TABLE DigitalizaMain ADD COLUMN IF NOT EXISTS CifradoID INT NOT NULL DEFAULT 0;
+ALTER TABLE DigitalizaMain ADD COLUMN IF NOT EXISTS ExtID INT NULL;
+-- Document types: mandatory, and separator pages (a separator has no file).
+ALTER TABLE CFG_TipoDocumento ADD COLUMN IF NOT EXISTS EsObligatorio BIT NOT NULL DEFAULT 0;
+ALTER TABLE CFG_TipoDocumento ADD COLUMN IF NOT EXISTS Separador BIT NOT NULL DEFAULT 0;
+-- Fields: minimum length and whether the viewer shows the field.
+ALTER TABLE CFG_CamposTipoDocumento ADD COLUMN IF NOT EXISTS LongMin INT NOT NULL DEFAULT 0;
+ALTER TABLE CFG_CamposTipoDocumento ADD COLUMN IF NOT EXISTS Mostrar BIT NOT NULL DEFAULT 1;
+
+-- Stored versions of a document's file: a replacement adds a version (storage version 3 names
+-- the file <DocID>.<Version>), each with its own extension.
+CREATE TABLE IF NOT EXISTS VersionArchivo (
+  DocID BIGINT NOT NULL,
+  Version INT NOT NULL,
+  ExtID INT NULL,
+  Fecha DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (DocID, Version)
+);
+
+DELIMITER //
+
+-- A case (its root document DocID) and every document under it.
+CREATE OR REPLACE PROCEDURE WEB_OBTENEREXPEDIENTE(IN DocID BIGINT)
+BEGIN
+  WITH RECURSIVE arbol AS (
+    SELECT d.DocID FROM DigitalizaMain d WHERE d.DocID = DocID
+    UNION ALL
+    SELECT h.DocID FROM DigitalizaMain h JOIN arbol a ON h.DocPID = a.DocID)
+  SELECT d.DocID, d.DocPID, d.TipoDocumentoID, t.Descripcion, d.ProyectoID, d.LoteID, d.Consecutivo,
+         d.Ruta, d.Status, d.ErrorID, d.FechaDigitalizacion
+    FROM arbol a JOIN DigitalizaMain d ON d.DocID = a.DocID
+    LEFT JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID
+   ORDER BY d.DocPID, d.Consecutivo, d.DocID;
+END //
+
+-- Whether a key value is already held by a document of the expediente type: the type's table
+-- (Tabla) and field (nombreCampo) as named in CFG_TipoDocumento / CFG_CamposTipoDocumento.
+-- Without NombreMostrar one row with the count; with it, the documents that hold the value.
+-- ClienteID: one client per database here, so it narrows nothing.
+CREATE OR REPLACE PROCEDURE WEB_VERIFICALLAVE(IN Tabla VARCHAR(128), IN nombreCampo VARCHAR(128), IN Valor VARCHAR(500),
+                                              IN expId INT, IN NombreMostrar INT, IN ClienteID INT)
+BEGIN
+  SET @wsi_sql = CONCAT(IF(NombreMostrar IS NULL, 'SELECT COUNT(*) AS Existe', CONCAT('SELECT d.DocID, t.`', REPLACE(nombreCampo, '`', '``'), '` AS Valor')),
+                        ' FROM `', REPLACE(Tabla, '`', '``'), '` t JOIN DigitalizaMain d ON d.DocID = t.DocID',
+                        ' WHERE d.ProyectoID = ? AND t.`', REPLACE(nombreCampo, '`', '``'), '` = ?');
+  SET @wsi_exp = expId, @wsi_valor = Valor;
+  PREPARE consulta FROM @wsi_sql;
+  EXECUTE consulta USING @wsi_exp, @wsi_valor;
+  DEALLOCATE PREPARE consulta;
+END //
+
+-- Before updating a document's key: how many other documents of the type hold the value.
+CREATE OR REPLACE PROCEDURE WEB_VERIFICALLAVEACTUALIZA(IN Tabla VARCHAR(128), IN nombreCampo VARCHAR(128), IN Valor VARCHAR(500),
+                                                       IN expId INT, IN docId BIGINT)
+BEGIN
+  SET @wsi_sql = CONCAT('SELECT COUNT(*) AS Existe FROM `', REPLACE(Tabla, '`', '``'), '` t JOIN DigitalizaMain d ON d.DocID = t.DocID',
+                        ' WHERE d.ProyectoID = ? AND t.`', REPLACE(nombreCampo, '`', '``'), '` = ? AND d.DocID <> ?');
+  SET @wsi_exp = expId, @wsi_valor = Valor, @wsi_doc = docId;
+  PREPARE consulta FROM @wsi_sql;
+  EXECUTE consulta USING @wsi_exp, @wsi_valor, @wsi_doc;
+  DEALLOCATE PREPARE consulta;
+END //
+
+-- The parent (root) document of a document's case, and its type.
+CREATE OR REPLACE PROCEDURE HSM_GETREGPADRE(IN DocID BIGINT)
+BEGIN
+  WITH RECURSIVE arriba AS (
+    SELECT d.DocID, d.DocPID, d.TipoDocumentoID FROM DigitalizaMain d WHERE d.DocID = DocID
+    UNION ALL
+    SELECT p.DocID, p.DocPID, p.TipoDocumentoID FROM DigitalizaMain p JOIN arriba a ON p.DocID = a.DocPID)
+  SELECT a.DocID AS DocidPadre, a.TipoDocumentoID AS TipoDoc FROM arriba a WHERE a.DocPID = 0;
+END //
+
+-- The document types (first result) and their fields (second). BusinessTiposDoc reads both by
+-- position: types 1 TipoDocID, 2 TipoDocPID, 4 Descripcion, 5 EsObligatorio, 6 Orden, 7 Activo,
+-- 20 Separador, 24 Tabla; fields 2 to 14, 16 and 18 (Tabla). The other columns are type
+-- attributes that are not stored here.
+CREATE OR REPLACE PROCEDURE WEB_GETTIPOSDOCUMENTO(IN ExpedienteID INT, IN TipoDocID INT)
+BEGIN
+  SELECT t.ExpID, t.TipoDocumentoID AS TipoDocID, COALESCE(t.TipoDocPID, 0) AS TipoDocPID, NULL AS DocID,
+         t.Descripcion, t.EsObligatorio, t.Orden AS OrdenDigitalizacion, t.Activo,
+         NULL AS Jerarquia, NULL AS Captura, NULL AS Guardarse, NULL AS Img, NULL AS ExtID, NULL AS CodigoID,
+         NULL AS Nombre, NULL AS Clon, NULL AS TipoDocClon, NULL AS NombreMostrar, NULL AS EnvioImg,
+         NULL AS ResolucionID, t.Separador, NULL AS ObligatorioRFormas, NULL AS EsPredeterminado,
+         NULL AS MultiTiff, t.Tabla
+    FROM CFG_TipoDocumento t
+   WHERE (ExpedienteID IS NULL OR t.ExpID = ExpedienteID) AND (TipoDocID IS NULL OR t.TipoDocumentoID = TipoDocID)
+   ORDER BY t.ExpID, t.Orden, t.TipoDocumentoID;
+  SELECT c.TipoDocumentoID, t.ExpID, c.CampoID, COALESCE(c.Descripcion, c.Nombre) AS Nombre, c.Nombre AS NombreCampo,
+         c.TipoDato, c.Longitud AS LongMax, c.LongMin, c.Obligatorio, c.Mostrar, NULL AS Mascara, NULL AS Regla,
+         NULL AS Accion, NULL AS PedirScaner, NULL AS PermisoID, NULL AS TipoDatoIDCliente,
+         c.EsLlave AS CampoLlaveConsulta, c.Orden AS OrdenMostrar, t.Tabla
+    FROM CFG_CamposTipoDocumento c JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = c.TipoDocumentoID
+   WHERE (ExpedienteID IS NULL OR t.ExpID = ExpedienteID) AND (TipoDocID IS NULL OR t.TipoDocumentoID = TipoDocID)
+   ORDER BY c.TipoDocumentoID, c.Orden, c.CampoID;
+END //
+
+-- The child documents of a document, of one type (all types when DocType is NULL).
+CREATE OR REPLACE PROCEDURE WEB_DOCHIJOS(IN DocId BIGINT, IN DocType INT)
+BEGIN
+  SELECT d.DocID, d.DocPID, d.TipoDocumentoID AS TipoDocID, t.Descripcion, d.Consecutivo, d.LoteID,
+         d.FechaDigitalizacion
+    FROM DigitalizaMain d LEFT JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID
+   WHERE d.DocPID = DocId AND (DocType IS NULL OR d.TipoDocumentoID = DocType)
+   ORDER BY d.Consecutivo, d.DocID;
+END //
+
+-- Where a document's file is: its batch (state 2: offline), storage version, device root and
+-- relative path, encryption and extension.
+CREATE OR REPLACE PROCEDURE HSM_WEB_REGRESARUTA(IN docid BIGINT)
+BEGIN
+  SELECT d.DocID, COALESCE(t.Separador, 0) AS separador, l.EstadoLoteID AS EstadoLoteid, l.Version AS version,
+         COALESCE(v.RutaFis, '') AS Dispositivo, COALESCE(d.Ruta, '') AS ruta, l.ProyectoID AS Proyectoid, l.LoteID,
+         d.CifradoID, e.Descripcion AS Extension
+    FROM DigitalizaMain d JOIN Lotes l ON l.LoteID = d.LoteID
+    LEFT JOIN Dispositivos v ON v.DevNoID = l.DevNoID
+    LEFT JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID
+    LEFT JOIN CFG_Extension e ON e.ExtID = d.ExtID
+   WHERE d.DocID = docid;
+END //
+
+-- A client setting (CFG_CfgCliente, else the global CFG_CatParametros) for the case of a document.
+CREATE OR REPLACE PROCEDURE CFG_Get_ValorParametroXDocid(IN DocID BIGINT, IN Parametro VARCHAR(100))
+BEGIN
+  SELECT COALESCE(c.Valor, g.Valor) AS Valor
+    FROM DigitalizaMain d
+    LEFT JOIN CFG_CfgCliente c ON c.ExpID = d.ProyectoID AND c.Parametro = Parametro
+    LEFT JOIN CFG_CatParametros g ON g.Parametro = Parametro
+   WHERE d.DocID = DocID;
+END //
+
+-- File versions. ACCION 1: the versions of {"DocID":n} with their extensions; otherwise a new
+-- version of {"DocID":n,"ExtID":m}, whose number it returns.
+CREATE OR REPLACE PROCEDURE Inserta_VersionArchivo(IN ACCION BIGINT, IN JSON TEXT)
+BEGIN
+  DECLARE vDocID BIGINT DEFAULT JSON_VALUE(JSON, '$.DocID');
+  IF ACCION = 1 THEN
+    SELECT v.DocID, v.Version, e.Descripcion AS Extension, v.Fecha
+      FROM VersionArchivo v LEFT JOIN CFG_Extension e ON e.ExtID = v.ExtID
+     WHERE v.DocID = vDocID ORDER BY v.Version;
+  ELSE
+    INSERT INTO VersionArchivo (DocID, Version, ExtID)
+    SELECT vDocID, COALESCE(MAX(v.Version), 0) + 1, JSON_VALUE(JSON, '$.ExtID') FROM VersionArchivo v WHERE v.DocID = vDocID;
+    SELECT MAX(v.Version) AS Version FROM VersionArchivo v WHERE v.DocID = vDocID;
+  END IF;
+END //
+
+-- A batch's device root (RutaFis), storage version and a path to build its folder from: for
+-- version 1 the relative path of its first file (the folder is that file's), else the same
+-- column, which versions 2 and 3 leave unread.
+CREATE OR REPLACE PROCEDURE HSM_GETRUTALOTE(IN LoteID VARCHAR(20), IN ProyectoID INT)
+BEGIN
+  SELECT v.RutaFis, l.ProyectoID, l.LoteID, l.Version,
+         (SELECT d.Ruta FROM DigitalizaMain d WHERE d.LoteID = l.LoteID AND d.Ruta <> 'separador'
+           ORDER BY d.DocID LIMIT 1) AS ruta
+    FROM Lotes l LEFT JOIN Dispositivos v ON v.DevNoID = l.DevNoID
+   WHERE l.LoteID = LoteID AND l.ProyectoID = ProyectoID;
+END //
+
+-- The fields of a document type (first result) and its own rows (its table, CFG_TipoDocumento.Tabla)
+-- for the documents listed in Docid as "|101|205" (second result).
+CREATE OR REPLACE PROCEDURE HSM_HISTCONSULTASFLTIPODOC(IN TipoDoc INT, IN Docid TEXT)
+BEGIN
+  DECLARE vTabla VARCHAR(100);
+  SELECT t.Tabla INTO vTabla FROM CFG_TipoDocumento t WHERE t.TipoDocumentoID = TipoDoc;
+  IF vTabla IS NULL THEN
+    SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'El tipo de documento no tiene tabla de campos.';
+  END IF;
+  SELECT c.CampoID, c.Nombre, c.Descripcion, c.TipoDato, c.Longitud FROM CFG_CamposTipoDocumento c
+   WHERE c.TipoDocumentoID = TipoDoc ORDER BY c.Orden, c.CampoID;
+  SET @wsi_sql = CONCAT('SELECT t.* FROM `', REPLACE(vTabla, '`', '``'), '` t WHERE FIND_IN_SET(t.DocID, ?) > 0');
+  SET @wsi_docs = REPLACE(TRIM(BOTH '|' FROM Docid), '|', ',');
+  PREPARE consulta FROM @wsi_sql;
+  EXECUTE consulta USING @wsi_docs;
+  DEALLOCATE PREPARE consulta;
+END //
+
+DELIMITER ;
