@@ -22,6 +22,24 @@ CREATE TABLE IF NOT EXISTS VersionArchivo (
   PRIMARY KEY (DocID, Version)
 );
 
+-- The viewer's consultations of offline documents: the case's parent document, the offline
+-- request (HSM_SolicitudFL, db/08_hsm.sql) it gave or found, who asked and from where.
+CREATE TABLE IF NOT EXISTS HSM_HistConsultasFL (
+  HistID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  DocID BIGINT NOT NULL,
+  NumSolicitudFL BIGINT NOT NULL,
+  UserID INT NOT NULL,
+  Direccion_ip VARCHAR(50) NULL,
+  FechaIngresoHist DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+
+-- The users named in the reports, with their area.
+CREATE TABLE IF NOT EXISTS HSM_Usuario (
+  UserID INT NOT NULL PRIMARY KEY,
+  NombreUsuario VARCHAR(100) NOT NULL,
+  NombreArea VARCHAR(100) NULL
+);
+
 DELIMITER //
 
 -- A case (its root document DocID) and every document under it.
@@ -134,6 +152,32 @@ BEGIN
    WHERE d.DocID = DocID;
 END //
 
+-- The files of a case (the document DocID and those under it; separators have none), each with its
+-- full path as HSMTool.HSM_GetRutaArchivo builds it for the storage version: 1 RutaFis\Ruta,
+-- 2 and 3 RutaFis\ProyectoID\LoteID\DocID padded with zeros to the length of the LoteCFG or
+-- DocIDCFG mask (CFG_InfoLote, read by WSI_SP_INFOLOTE: db/06, job 10).
+CREATE OR REPLACE PROCEDURE WEB_OBTENEREXPEDIENTEIMAGEN(IN DocID BIGINT)
+BEGIN
+  WITH RECURSIVE arbol AS (
+    SELECT d.DocID FROM DigitalizaMain d WHERE d.DocID = DocID
+    UNION ALL
+    SELECT h.DocID FROM DigitalizaMain h JOIN arbol a ON h.DocPID = a.DocID),
+  mascara AS (
+    SELECT c.Propiedad, CHAR_LENGTH(GROUP_CONCAT(TRIM(c.Mascara) ORDER BY c.Orden SEPARATOR '')) AS Largo
+      FROM CFG_InfoLote c GROUP BY c.Propiedad)
+  SELECT d.CifradoID, d.DocID,
+         IF(l.Version = 1, CONCAT(v.RutaFis, '\\', d.Ruta),
+            CONCAT(v.RutaFis, '\\', l.ProyectoID, '\\', l.LoteID, '\\',
+                   LPAD(d.DocID, GREATEST(CHAR_LENGTH(d.DocID), COALESCE(m.Largo, 0)), '0'))) AS RutaImagen,
+         e.Descripcion AS Extension
+    FROM arbol a JOIN DigitalizaMain d ON d.DocID = a.DocID
+    JOIN Lotes l ON l.LoteID = d.LoteID JOIN Dispositivos v ON v.DevNoID = l.DevNoID
+    JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID AND t.Separador = 0
+    LEFT JOIN CFG_Extension e ON e.ExtID = d.ExtID
+    LEFT JOIN mascara m ON m.Propiedad = IF(l.Version = 2, 'LoteCFG', 'DocIDCFG')
+   ORDER BY d.DocPID, d.Consecutivo, d.DocID;
+END //
+
 -- File versions. ACCION 1: the versions of {"DocID":n} with their extensions; otherwise a new
 -- version of {"DocID":n,"ExtID":m}, whose number it returns.
 CREATE OR REPLACE PROCEDURE Inserta_VersionArchivo(IN ACCION BIGINT, IN JSON TEXT)
@@ -178,6 +222,74 @@ BEGIN
   PREPARE consulta FROM @wsi_sql;
   EXECUTE consulta USING @wsi_docs;
   DEALLOCATE PREPARE consulta;
+END //
+
+-- A batch's offline disc (CDID 0: none; HSM_MediosOffLine, db/08_hsm.sql) and its label.
+CREATE OR REPLACE PROCEDURE HSM_GETCDID_LOTE(IN loteid VARCHAR(20))
+BEGIN
+  SELECT CAST(COALESCE(l.CDID, '0') AS SIGNED) AS CDID, m.Descripcion
+    FROM Lotes l LEFT JOIN HSM_MediosOffLine m ON m.CDID = l.CDID
+   WHERE l.LoteID = loteid;
+END //
+
+-- The offline batches (state 2) of a case's documents, each with its latest request not yet
+-- attended (NumSolicitud 0: none) and that request's status.
+CREATE OR REPLACE PROCEDURE HSM_GetLotesFLExpediente(IN ExpedienteID BIGINT)
+BEGIN
+  WITH RECURSIVE caso AS (
+    SELECT d.DocID FROM DigitalizaMain d WHERE d.DocID = ExpedienteID
+    UNION ALL
+    SELECT h.DocID FROM DigitalizaMain h JOIN caso c ON h.DocPID = c.DocID)
+  SELECT l.ProyectoID, l.LoteID, COALESCE(s.NumSolicitud, 0) AS NumSolicitud, COALESCE(s.Status, 0) AS Status
+    FROM Lotes l
+    LEFT JOIN HSM_SolicitudFL s ON s.NumSolicitud =
+         (SELECT MAX(x.NumSolicitud) FROM HSM_SolicitudFL x
+           WHERE x.ProyectoID = l.ProyectoID AND x.LoteID = l.LoteID AND x.Status <> 2)
+   WHERE l.EstadoLoteID = 2
+     AND l.LoteID IN (SELECT d.LoteID FROM caso c JOIN DigitalizaMain d ON d.DocID = c.DocID)
+   ORDER BY l.LoteID;
+END //
+
+-- A new offline request for a batch (pending); returns its number.
+CREATE OR REPLACE PROCEDURE HSM_INSSOLICITUDFL(IN ProyectoID INT, IN LoteID VARCHAR(20), IN Usr_Sol INT)
+BEGIN
+  INSERT INTO HSM_SolicitudFL (ProyectoID, LoteID, Usr_Sol) VALUES (ProyectoID, LoteID, Usr_Sol);
+  SELECT LAST_INSERT_ID() AS NumSolicitud;
+END //
+
+CREATE OR REPLACE PROCEDURE HSM_INSHISTCONSULTASFL(IN Docid BIGINT, IN NumSolicitudFL BIGINT, IN UserID INT, IN Direccion_ip VARCHAR(50))
+BEGIN
+  INSERT INTO HSM_HistConsultasFL (DocID, NumSolicitudFL, UserID, Direccion_ip) VALUES (Docid, NumSolicitudFL, UserID, Direccion_ip);
+END //
+
+-- The consultations between two dates (both days included), with the document's type, whether
+-- it is a parent (EsPadre), the user and the request's current status.
+CREATE OR REPLACE PROCEDURE HSM_HISTCONSULTASFLFECHAS(IN Fechaini VARCHAR(30), IN FechaFin VARCHAR(30))
+BEGIN
+  SELECT h.DocID, IF(d.DocPID = 0, 1, 0) AS EsPadre, d.TipoDocumentoID AS TipoDocumento, h.FechaIngresoHist,
+         u.NombreArea, u.NombreUsuario, h.NumSolicitudFL, e.Descripcion AS EstatusActualSolicitudFL, s.Observacion
+    FROM HSM_HistConsultasFL h JOIN DigitalizaMain d ON d.DocID = h.DocID
+    LEFT JOIN HSM_Usuario u ON u.UserID = h.UserID
+    LEFT JOIN HSM_SolicitudFL s ON s.NumSolicitud = h.NumSolicitudFL
+    LEFT JOIN HSM_EstatusSolicitudFL e ON e.Status = s.Status
+   WHERE h.FechaIngresoHist >= CAST(Fechaini AS DATE) AND h.FechaIngresoHist < CAST(FechaFin AS DATE) + INTERVAL 1 DAY
+   ORDER BY h.HistID;
+END //
+
+-- The offline requests made between two dates (both days included) through the viewer, by a
+-- user (NULL or 0: any) and in a status (NULL or empty: any), with the document consulted.
+CREATE OR REPLACE PROCEDURE NOSEUSA_HSM_CONSULTASESTATUSFL(IN Fechaini VARCHAR(30), IN FechaFin VARCHAR(30), IN UserID INT, IN EstatusSFL VARCHAR(10))
+BEGIN
+  SELECT h.DocID, s.NumSolicitud AS NumSolicitudFL, s.ProyectoID, s.LoteID, s.FechaSolicitud, u.NombreUsuario,
+         e.Descripcion AS EstatusActualSolicitudFL, s.Observacion
+    FROM HSM_SolicitudFL s
+    JOIN HSM_HistConsultasFL h ON h.HistID = (SELECT MIN(x.HistID) FROM HSM_HistConsultasFL x WHERE x.NumSolicitudFL = s.NumSolicitud)
+    LEFT JOIN HSM_Usuario u ON u.UserID = s.Usr_Sol
+    LEFT JOIN HSM_EstatusSolicitudFL e ON e.Status = s.Status
+   WHERE s.FechaSolicitud >= CAST(Fechaini AS DATE) AND s.FechaSolicitud < CAST(FechaFin AS DATE) + INTERVAL 1 DAY
+     AND (UserID IS NULL OR UserID = 0 OR s.Usr_Sol = UserID)
+     AND (EstatusSFL IS NULL OR EstatusSFL = '' OR CAST(s.Status AS CHAR) = EstatusSFL)
+   ORDER BY s.NumSolicitud;
 END //
 
 DELIMITER ;
