@@ -9,7 +9,7 @@ ALTER TABLE DigitalizaMain ADD COLUMN IF NOT EXISTS ExtID INT NULL;
 ALTER TABLE CFG_TipoDocumento ADD COLUMN IF NOT EXISTS EsObligatorio BIT NOT NULL DEFAULT 0;
 ALTER TABLE CFG_TipoDocumento ADD COLUMN IF NOT EXISTS Separador BIT NOT NULL DEFAULT 0;
 -- Fields: minimum length and whether the viewer shows the field.
-ALTER TABLE CFG_CamposTipoDocumento ADD COLUMN IF NOT EXISTS LongMin INT NOT NULL DEFAULT 0;
+ALTER TABLE CFG_CamposTipoDocumento ADD COLUMN IF NOT EXISTS LongMin INT NOT NULL DEFAULT 1;
 ALTER TABLE CFG_CamposTipoDocumento ADD COLUMN IF NOT EXISTS Mostrar BIT NOT NULL DEFAULT 1;
 
 -- Stored versions of a document's file: a replacement adds a version (storage version 3 names
@@ -109,7 +109,7 @@ BEGIN
     FROM CFG_TipoDocumento t
    WHERE (ExpedienteID IS NULL OR t.ExpID = ExpedienteID) AND (TipoDocID IS NULL OR t.TipoDocumentoID = TipoDocID)
    ORDER BY t.ExpID, t.Orden, t.TipoDocumentoID;
-  SELECT c.TipoDocumentoID, t.ExpID, c.CampoID, COALESCE(c.Descripcion, c.Nombre) AS Nombre, c.Nombre AS NombreCampo,
+  SELECT c.TipoDocumentoID, t.ExpID, c.CampoID, c.Nombre, c.Descripcion AS NombreCampo,
          c.TipoDato, c.Longitud AS LongMax, c.LongMin, c.Obligatorio, c.Mostrar, NULL AS Mascara, NULL AS Regla,
          NULL AS Accion, NULL AS PedirScaner, NULL AS PermisoID, NULL AS TipoDatoIDCliente,
          c.EsLlave AS CampoLlaveConsulta, c.Orden AS OrdenMostrar, t.Tabla
