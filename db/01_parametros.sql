@@ -113,7 +113,7 @@ END //
 
 CREATE OR REPLACE PROCEDURE CFG_GETEXTENSION()
 BEGIN
-  SELECT e.ExtID, e.Descripcion, e.Manejador_asociado, e.SizeMax FROM CFG_Extension e
+  SELECT e.ExtID, e.Descripcion, e.Manejador_asociado, COALESCE(e.SizeMax, 0) AS SizeMax FROM CFG_Extension e
    WHERE e.Activo = 1 ORDER BY e.ExtID;
 END //
 

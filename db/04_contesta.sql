@@ -17,7 +17,26 @@ DROP TABLE IF EXISTS DocCampoValor;
 
 DELIMITER //
 
--- The documents of a case: the case document CasoID and every document under it.
+-- A document's file as the C# path rules build it (BusinessHSMTool.HSM_GetRutaArchivo,
+-- ToolHSM.GetRutaIMG): its batch's storage Version 1 joins the device root RutaFis and the stored
+-- relative Ruta; 2 and 3 join it and Proyecto\Lote\DocID, DocID padded to the length of the
+-- LoteCFG (2) or DocIDCFG (3) mask (CFG_InfoLote). Joined as Path.Combine joins on this platform:
+-- with '/' unless the root ends in it; an empty root or a rooted Ruta gives Ruta alone.
+CREATE OR REPLACE FUNCTION WSI_RUTAARCHIVO(Version INT, RutaFis VARCHAR(500), Ruta VARCHAR(500), ProyectoID INT,
+  LoteID VARCHAR(20), DocID BIGINT) RETURNS VARCHAR(1000) READS SQL DATA
+BEGIN
+  DECLARE vRaiz VARCHAR(500) DEFAULT COALESCE(TRIM(RutaFis), '');
+  DECLARE vRuta VARCHAR(1000) DEFAULT TRIM(Ruta);
+  IF Version IN (2, 3) THEN
+    SELECT CONCAT(ProyectoID, '\\', LoteID, '\\', LPAD(DocID, GREATEST(CHAR_LENGTH(DocID),
+             CHAR_LENGTH(COALESCE(GROUP_CONCAT(TRIM(c.Mascara) ORDER BY c.Orden SEPARATOR ''), ''))), '0'))
+      INTO vRuta FROM CFG_InfoLote c WHERE c.Propiedad = IF(Version = 2, 'LoteCFG', 'DocIDCFG');
+  END IF;
+  RETURN IF(vRaiz = '' OR vRuta LIKE '/%', vRuta, CONCAT(vRaiz, IF(vRaiz LIKE '%/', '', '/'), vRuta));
+END //
+
+-- The documents of a case: the case document CasoID and every document under it, each with the
+-- full path of its file (WSI_RUTAARCHIVO for its batch and device); a separator keeps its Ruta.
 CREATE OR REPLACE PROCEDURE CONTESTA_DOCSEXPEDIENTE(IN CasoID BIGINT)
 BEGIN
   WITH RECURSIVE caso AS (
@@ -25,10 +44,12 @@ BEGIN
     UNION ALL SELECT h.DocID FROM DigitalizaMain h JOIN caso c ON h.DocPID = c.DocID)
   SELECT d.DocID, d.DocPID AS DocPId, d.TipoDocumentoID AS TipoDocID, t.Descripcion,
          COALESCE(e.Descripcion, CONCAT('.', SUBSTRING_INDEX(d.Ruta, '.', -1))) AS Extension,
-         d.Ruta, d.CifradoID, t.Separador, d.ErrorID AS Error, d.FechaDigitalizacion,
+         IF(t.Separador, d.Ruta, WSI_RUTAARCHIVO(l.Version, v.RutaFis, d.Ruta, l.ProyectoID, l.LoteID, d.DocID)) AS Ruta,
+         d.CifradoID, t.Separador, d.ErrorID AS Error, d.FechaDigitalizacion,
          d.ProyectoID AS ExpID, t.TipoDocIdGrupo, d.UsrID AS CreatedBy
     FROM caso c JOIN DigitalizaMain d ON d.DocID = c.DocID
     JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID
+    LEFT JOIN Lotes l ON l.LoteID = d.LoteID LEFT JOIN Dispositivos v ON v.DevNoID = l.DevNoID
     LEFT JOIN CFG_Extension e ON e.ExtID = d.ExtID
    ORDER BY d.DocID;
 END //

@@ -67,19 +67,24 @@ BEGIN
   SELECT l.LoteID, l.ProyectoID, l.FechaCreacion FROM Lotes l ORDER BY l.LoteID DESC LIMIT 1;
 END //
 
--- Online batches before UltimoLote not yet backed up to a disc.
+-- Online batches before UltimoLote not yet backed up to a disc. Ruta: for version 1 the relative
+-- path of the batch's first file, as HSM_GETRUTALOTE gives it (ToolHSM.GetRutaLote takes its folder).
 CREATE OR REPLACE PROCEDURE HSM_GETLOTESBACKUP(IN UltimoLote VARCHAR(20))
 BEGIN
-  SELECT l.ProyectoID, l.LoteID, l.Version, l.Ruta, d.RutaFis, l.DevNoID, l.NumDoctos, l.SizePackage
+  SELECT l.ProyectoID, l.LoteID, l.Version,
+         IF(l.Version = 1, (SELECT g.Ruta FROM DigitalizaMain g WHERE g.LoteID = l.LoteID AND g.Ruta <> 'separador'
+           ORDER BY g.DocID LIMIT 1), l.Ruta) AS Ruta, d.RutaFis, l.DevNoID, l.NumDoctos, l.SizePackage
     FROM Lotes l JOIN Dispositivos d ON d.DevNoID = l.DevNoID
    WHERE l.LoteID < UltimoLote AND l.Respaldado = 0 AND l.EstadoLoteID = 1
    ORDER BY l.LoteID;
 END //
 
--- The batches on the disc labelled Etiqueta.
+-- The batches on the disc labelled Etiqueta (Ruta as in HSM_GETLOTESBACKUP).
 CREATE OR REPLACE PROCEDURE HSM_GET_ETIQUETADVDXDESC(IN Etiqueta VARCHAR(200))
 BEGIN
-  SELECT l.ProyectoID, l.LoteID, l.Version, l.Ruta, d.RutaFis, l.DevNoID, l.NumDoctos, l.SizePackage, m.CDID, m.Descripcion
+  SELECT l.ProyectoID, l.LoteID, l.Version,
+         IF(l.Version = 1, (SELECT g.Ruta FROM DigitalizaMain g WHERE g.LoteID = l.LoteID AND g.Ruta <> 'separador'
+           ORDER BY g.DocID LIMIT 1), l.Ruta) AS Ruta, d.RutaFis, l.DevNoID, l.NumDoctos, l.SizePackage, m.CDID, m.Descripcion
     FROM HSM_MediosOffLine m JOIN Lotes l ON l.CDID = m.CDID JOIN Dispositivos d ON d.DevNoID = l.DevNoID
    WHERE m.Descripcion = Etiqueta
    ORDER BY l.LoteID;

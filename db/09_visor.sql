@@ -153,28 +153,19 @@ BEGIN
 END //
 
 -- The files of a case (the document DocID and those under it; separators have none), each with its
--- full path as HSMTool.HSM_GetRutaArchivo builds it for the storage version: 1 RutaFis\Ruta,
--- 2 and 3 RutaFis\ProyectoID\LoteID\DocID padded with zeros to the length of the LoteCFG or
--- DocIDCFG mask (CFG_InfoLote, read by WSI_SP_INFOLOTE: db/06, job 10).
+-- full path as the C# path rules build it for its batch's storage version (WSI_RUTAARCHIVO, db/04).
 CREATE OR REPLACE PROCEDURE WEB_OBTENEREXPEDIENTEIMAGEN(IN DocID BIGINT)
 BEGIN
   WITH RECURSIVE arbol AS (
     SELECT d.DocID FROM DigitalizaMain d WHERE d.DocID = DocID
     UNION ALL
-    SELECT h.DocID FROM DigitalizaMain h JOIN arbol a ON h.DocPID = a.DocID),
-  mascara AS (
-    SELECT c.Propiedad, CHAR_LENGTH(GROUP_CONCAT(TRIM(c.Mascara) ORDER BY c.Orden SEPARATOR '')) AS Largo
-      FROM CFG_InfoLote c GROUP BY c.Propiedad)
-  SELECT d.CifradoID, d.DocID,
-         IF(l.Version = 1, CONCAT(v.RutaFis, '\\', d.Ruta),
-            CONCAT(v.RutaFis, '\\', l.ProyectoID, '\\', l.LoteID, '\\',
-                   LPAD(d.DocID, GREATEST(CHAR_LENGTH(d.DocID), COALESCE(m.Largo, 0)), '0'))) AS RutaImagen,
+    SELECT h.DocID FROM DigitalizaMain h JOIN arbol a ON h.DocPID = a.DocID)
+  SELECT d.CifradoID, d.DocID, WSI_RUTAARCHIVO(l.Version, v.RutaFis, d.Ruta, l.ProyectoID, l.LoteID, d.DocID) AS RutaImagen,
          e.Descripcion AS Extension
     FROM arbol a JOIN DigitalizaMain d ON d.DocID = a.DocID
     JOIN Lotes l ON l.LoteID = d.LoteID JOIN Dispositivos v ON v.DevNoID = l.DevNoID
     JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID AND t.Separador = 0
     LEFT JOIN CFG_Extension e ON e.ExtID = d.ExtID
-    LEFT JOIN mascara m ON m.Propiedad = IF(l.Version = 2, 'LoteCFG', 'DocIDCFG')
    ORDER BY d.DocPID, d.Consecutivo, d.DocID;
 END //
 

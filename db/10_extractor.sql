@@ -101,11 +101,12 @@ BEGIN
    WHERE m.ExpID = ExpID AND m.TipodocID = TipodocID ORDER BY m.MetadatoID;
 END //
 
--- The metadata of a document type that the project holds; the project's document type stays.
+-- The relation that InsertaRelacion made: the project's document type and its metadata.
 CREATE OR REPLACE PROCEDURE TMG_DEL_CFG_EXPMETADATA(IN ProyectoID SMALLINT, IN ExpID SMALLINT, IN TipodocID INT)
 BEGIN
   DELETE m FROM CFG_ExpMetadata m JOIN CFG_TipoDocMega t ON t.ExpID = m.ExpID AND t.TipodocID = m.TipodocID
    WHERE t.ProyectoID = ProyectoID AND m.ExpID = ExpID AND m.TipodocID = TipodocID;
+  DELETE t FROM CFG_TipoDocMega t WHERE t.ProyectoID = ProyectoID AND t.ExpID = ExpID AND t.TipodocID = TipodocID;
 END //
 
 DELIMITER ;

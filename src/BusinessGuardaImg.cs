@@ -426,11 +426,10 @@ namespace Syvirix.WSImagenes
                             //VALIDAR COLUMNAS.
                             foreach (CampoReceive c in Documento.Campos)
                             {
-                                // A null value is sent as the four-character text "NULL" in a
-                                // string parameter, not as a database null.
+                                // A null value is sent as a database null.
                                 if(c.Valor == null)
                                 {
-                                    lCampos.Add("NULL");
+                                    lCampos.Add(null);
                                 }
                                 else
                                 {
@@ -607,7 +606,7 @@ namespace Syvirix.WSImagenes
                         DbParameter p = cmd.CreateParameter();
                         p.ParameterName = "p" + i.ToString();
                         p.DbType = DbType.String;
-                        p.Value = Campos[i];
+                        p.Value = (object)Campos[i] ?? DBNull.Value;
                         cmd.Parameters.Add(p);
                         sArgs += ", " + marcador + p.ParameterName;
                     }

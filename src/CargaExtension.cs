@@ -131,7 +131,7 @@ namespace Syvirix.WSImagenes
                     }
 
                     // Rows are read by the index i, which moves in step with the foreach loop. A
-                    // null SizeMax makes Convert.ToInt32 return 0.
+                    // null SizeMax comes from CFG_GETEXTENSION as 0.
                     foreach (DataRow rowDentroExpedientes in ds.Tables[0].Rows)
                     {
                         clsExtension Cls_Extension = new clsExtension();

@@ -183,6 +183,10 @@ namespace Syvirix.WSImagenes
                      
             //Ciclo para insertar los expedientes
             rDatos = CargaDatosPorTipoDocumento(vTipoDocExpediente.TipoDocHijo[0]);
+            foreach (CampoReceive vCampo in rDatos.Campos)
+            {
+                if (vCampo.NombreCampo == xExpediente.NombreFolioLlave) vCampo.Valor = xExpediente.Folio;
+            }
 
             //Insertamos el documento de tipo expediente
             CreaDocumento(FlujoID(xTipoValija), MDProcesoExpedientes.procesoID

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using BusinessWsImagenes.DataObject;
 using Syvirix.WSImagenes;
 using Xunit;
 
@@ -17,6 +18,9 @@ namespace BusinessWsImagenes.Tests
         private readonly String dir = Directory.CreateTempSubdirectory("contesta").FullName;
         private readonly BusinessContestaExp contesta = new BusinessContestaExp(Db.Provider, Db.Connection);
         private readonly Dictionary<int, String> cifrados = new Dictionary<int, String>();
+        private readonly BusinessGuardaImg guarda = new BusinessGuardaImg(Db.Provider, Db.Connection);
+        private readonly String lote, rutaLote;
+        private int consecutivo;
         private readonly long caso, hoja, separador;
         private readonly clsLlaveExpediente llave = new clsLlaveExpediente
         {
@@ -28,10 +32,14 @@ namespace BusinessWsImagenes.Tests
         {
             Db.Sql("CREATE TABLE IF NOT EXISTS TD4001 (DocID BIGINT PRIMARY KEY, Cliente INT, Folio VARCHAR(20)); DELETE FROM TD4001;" +
                    "CREATE TABLE IF NOT EXISTS TD4002 (DocID BIGINT PRIMARY KEY, Nota VARCHAR(50)); DELETE FROM TD4002");
-            Db.Sql("DELETE FROM TK_Instancia WHERE ExpID = @p0; DELETE FROM DigitalizaMain WHERE ProyectoID = @p0", ExpId);
+            Db.Sql("CREATE OR REPLACE PROCEDURE WSI_InsDoc4001(IN iDocID BIGINT, IN Cliente INT, IN Folio VARCHAR(20)) INSERT INTO TD4001 VALUES (iDocID, Cliente, Folio);" +
+                   "CREATE OR REPLACE PROCEDURE WSI_InsDoc4002(IN iDocID BIGINT, IN Nota VARCHAR(50)) INSERT INTO TD4002 VALUES (iDocID, Nota)");
+            Db.Sql("DELETE FROM TK_Instancia WHERE ExpID = @p0; DELETE FROM DigitalizaMain WHERE ProyectoID = @p0; DELETE FROM Lotes WHERE ProyectoID = @p0", ExpId);
             Db.Sql("DELETE FROM CFG_CamposTipoDocumento WHERE TipoDocumentoID BETWEEN 4000 AND 4999; DELETE FROM CFG_TipoDocumento WHERE TipoDocumentoID BETWEEN 4000 AND 4999");
             Db.Sql("INSERT INTO CFG_TipoDocumento (TipoDocumentoID, ExpID, Descripcion, TipoDocPID, Separador, TipoDocIdGrupo, Tabla) VALUES (4001, @p0, 'Caso', NULL, 0, NULL, 'TD4001'), (4002, @p0, 'Hoja', 4001, 0, 4090, 'TD4002'), (4003, @p0, 'Separador', 4001, 1, NULL, NULL)", ExpId);
             Db.Sql("INSERT INTO CFG_CamposTipoDocumento (TipoDocumentoID, CampoID, Nombre, TipoDato, EsLlave, Orden) VALUES (4001, 1, 'Cliente', 1, 1, 1), (4001, 2, 'Folio', 2, 1, 2), (4002, 1, 'Nota', 2, 0, 1)");
+            // Device 1, the one FnAgregarLoteTransaccional records on its batches, is this test's folder.
+            Db.Sql("REPLACE INTO Dispositivos (DevNoID, Descripcion, RutaFis, Capacidadmax) VALUES (1, 'd1', @p0, 1000000)", dir);
 
             // Central keys made here, one per CifradoID, and the plain bytes encrypted with each.
             Db.Sql("DELETE FROM CFG_LlaveCentral WHERE CifradoID IN (1, 2, 3)");
@@ -45,14 +53,14 @@ namespace BusinessWsImagenes.Tests
             }
             using (Aes aes = Aes.Create())
                 Cifra(3, aes.Key, aes.IV, aes.EncryptCbc(plano, aes.IV));
-            File.WriteAllBytes(Path.Combine(dir, "caso.pdf"), plano);
 
-            caso = Doc(4001, 0, Path.Combine(dir, "caso.pdf"), 0);
-            hoja = Doc(4002, caso, cifrados[3], 3);
-            separador = Doc(4003, caso, null, 0);
-            Db.Sql("UPDATE DigitalizaMain SET ExtID = 2 WHERE DocID = @p0", hoja);
-            Db.Sql("UPDATE DigitalizaMain SET ErrorID = 3 WHERE DocID = @p0", Doc(4002, caso, Path.Combine(dir, "borrado.pdf"), 0));
-            Db.Sql("INSERT INTO TD4001 VALUES (@p0, 77, 'F-4000'); INSERT INTO TD4002 VALUES (@p1, 'firmada')", caso, hoja);
+            // The case is saved as job 10 saves it: a batch, then each document with its path in it.
+            guarda.FnAgregarLoteTransaccional("1", ref rutaLote, ref lote, dir, "", 3, ExpId, "5");
+            caso = Guarda(4001, 0, "caso.pdf", plano, 0, "77", "F-4000");
+            hoja = Guarda(4002, caso, "hoja.cif", File.ReadAllBytes(cifrados[3]), 0, "firmada");
+            separador = Convert.ToInt64(Db.Sql("INSERT INTO DigitalizaMain (ProyectoID, TipoDocumentoID, DocPID, Ruta, UsrID, ErrorID) VALUES (@p0, 4003, @p1, 'separador', 5, 1); SELECT LAST_INSERT_ID()", ExpId, caso));
+            Guarda(4002, caso, "borrado.pdf", null, 1, "borrado");
+            Db.Sql("UPDATE DigitalizaMain SET ExtID = 2, CifradoID = 3 WHERE DocID = @p0", hoja);
             Db.Sql("INSERT INTO TK_Instancia (FlujoID, EstadoID, Llave, ExpID, GrupoID) VALUES (1, @p0, @p1, @p2, @p3)", Estado, caso, ExpId, Grupo);
         }
 
@@ -62,9 +70,15 @@ namespace BusinessWsImagenes.Tests
             File.WriteAllBytes(cifrados[cifradoId] = Path.Combine(dir, cifradoId + ".cif"), datos);
         }
 
-        private static long Doc(int tipo, long padre, String ruta, int cifradoId)
+        /// <summary>Writes the file where the C# path rules put it (device root, then the batch's path) and saves the document.</summary>
+        private long Guarda(int tipo, long padre, String archivo, byte[] datos, int remoto, params String[] valores)
         {
-            return Convert.ToInt64(Db.Sql("INSERT INTO DigitalizaMain (ProyectoID, TipoDocumentoID, DocPID, Ruta, CifradoID, UsrID) VALUES (@p0, @p1, @p2, @p3, @p4, 5); SELECT LAST_INSERT_ID()", ExpId, tipo, padre, ruta, cifradoId));
+            long docId = 0;
+            String ruta = rutaLote + "\\" + archivo;
+            if (datos != null) File.WriteAllBytes(Path.Combine(dir, ruta), datos);
+            guarda.HacerTransaccion(ExpId, ref docId, lote, ++consecutivo, 5, ruta, padre,
+                new DocReceive { TipoDoc = tipo, Campos = valores.Select(v => new CampoReceive { Valor = v }).ToArray() }, remoto);
+            return docId;
         }
 
         [Fact]

@@ -54,10 +54,13 @@ namespace BusinessWsImagenes.Tests
             Assert.Equal(12, leida.CFGTipoDocMega.V1);
             Assert.Equal(new[] { false, true }, leida.CFGMetadatos.Select(m => m.Exportable));
 
+            // A removed relation is gone whole, and can be made again.
             Assert.True(extractor.EliminaRelacion(Proy, Exp, 10001));
+            Assert.Throws<Exception>(() => extractor.EditaTipoDocumento(Proy, Exp, 10001));
+            Assert.True(extractor.InsertaRelacion(Relacion(10001, true, 8, (2, true))));
             leida = extractor.EditaTipoDocumento(Proy, Exp, 10001);
-            Assert.Equal(12, leida.CFGTipoDocMega.V1);
-            Assert.Empty(leida.CFGMetadatos);
+            Assert.Equal(8, leida.CFGTipoDocMega.V1);
+            Assert.Equal(2, Assert.Single(leida.CFGMetadatos).CampoID);
         }
 
         [Fact]

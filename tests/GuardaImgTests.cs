@@ -59,7 +59,7 @@ namespace BusinessWsImagenes.Tests
             Assert.Equal("Ana|F-1", Db.Sql("SELECT CONCAT_WS('|', Nombre, Folio) FROM TD6001 WHERE DocID = @p0", local));
             Assert.Equal(doc.Img, File.ReadAllBytes(Path.Combine(dispositivo, (String)Db.Sql("SELECT Ruta FROM DigitalizaMain WHERE DocID = @p0", local))));
             Assert.Equal("3|" + local, Db.Sql("SELECT CONCAT_WS('|', ErrorID, DocPID) FROM DigitalizaMain WHERE DocID = @p0", remoto));
-            Assert.Equal("Luis|NULL", Db.Sql("SELECT CONCAT_WS('|', Nombre, Folio) FROM TD6001 WHERE DocID = @p0", remoto));
+            Assert.Equal("Luis|1", Db.Sql("SELECT CONCAT_WS('|', Nombre, Folio IS NULL) FROM TD6001 WHERE DocID = @p0", remoto));
             Assert.Equal("_62-0000001-000-005-0000-" + DateTime.Now.ToString("yyMMdd") + "-000-6001-V1-V21|1|64,_62-0000002-000-005-0000-"
                 + DateTime.Now.ToString("yyMMdd") + "-000-6001-V1-V21|3|64",
                 Db.Sql("SELECT GROUP_CONCAT(CONCAT_WS('|', Nombre, ErrorID, EstadoID) ORDER BY Consecutivo) FROM ImgMega WHERE LoteID = @p0", lote));

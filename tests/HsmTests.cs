@@ -19,7 +19,7 @@ namespace BusinessWsImagenes.Tests
             Db.Sql("DELETE FROM Lotes WHERE LoteID LIKE '8%'; DELETE FROM HSM_LotesReservados WHERE LoteID LIKE '8%';" +
                    "DELETE FROM HSM_SolicitudFL WHERE LoteID LIKE '8%'; DELETE FROM HSM_BitacoraLote WHERE LoteID LIKE '8%';" +
                    "DELETE FROM HSM_MediosOffLine WHERE CDID = 8001; DELETE FROM Dispositivos WHERE DevNoID = 8001;" +
-                   "DELETE FROM CFG_CfgCliente WHERE ExpID = 8001");
+                   "DELETE FROM CFG_CfgCliente WHERE ExpID = 8001; DELETE FROM DigitalizaMain WHERE ProyectoID = 8001");
             // The device with the most room, so that assignments land on it.
             Db.Sql("INSERT INTO Dispositivos (DevNoID, Descripcion, RutaFis, Capacidadmax) VALUES (8001, 'd8', @p0, 4000000000000000000)", RutaFis);
             Db.Sql("INSERT INTO HSM_MediosOffLine (CDID, Descripcion) VALUES (8001, 'DVD-8001')");
@@ -44,14 +44,21 @@ namespace BusinessWsImagenes.Tests
             BusinessQuemador quemador = new BusinessQuemador(Db.Provider, Db.Connection);
             Assert.Equal(Db.Sql("SELECT MAX(LoteID) FROM Lotes"), quemador.GetUltimoLote().Tables[0].Rows[0]["LoteID"]);
 
-            DataRow respaldo = Assert.Single(quemador.GetLotesBack("8000003").Tables[0].Select("LoteID LIKE '8%'"));
-            Assert.Equal("8000001", respaldo["LoteID"]);
-            Assert.Equal(Path.Combine(RutaFis, "8001\\8000001\\"), respaldo["pathLote"]);
-            Assert.Equal("8001\\8000001\\", respaldo["estructuraRuta"]);
-            Assert.Equal(10L, respaldo["SizePackage"]);
+            // Only this test's batches wait for a backup. 8000000 is a version-1 batch: its folder is that of its files, as HSM_GetRutaLotePackage gives it.
+            Db.Sql("INSERT INTO Lotes (LoteID, ProyectoID, DevNoID, Version, Ruta, EstadoLoteID, Respaldado, CDID) VALUES ('8000000', @p0, 8001, 1, '8001/8000000', 1, 0, '8001');" +
+                   "INSERT INTO DigitalizaMain (ProyectoID, LoteID, TipoDocumentoID, Ruta) VALUES (@p0, '8000000', 1, 'separador'), (@p0, '8000000', 1, '8001/8000000/00002/1.tif');" +
+                   "UPDATE Lotes SET Respaldado = 1 WHERE LoteID NOT LIKE '8%'", Proy);
+            DataRow[] respaldo = quemador.GetLotesBack("8000003").Tables[0].Select("LoteID LIKE '8%'");
+            Assert.Equal(new Object[] { "8000000", "8000001" }, respaldo.Select(r => r["LoteID"]));
+            Assert.Equal(Path.Combine(RutaFis, "8001/8000000/00002"), respaldo[0]["pathLote"]);
+            Assert.Equal(Path.Combine(RutaFis, "8001\\8000001\\"), respaldo[1]["pathLote"]);
+            Assert.Equal("8001\\8000001\\", respaldo[1]["estructuraRuta"]);
+            Assert.Equal(10L, respaldo[1]["SizePackage"]);
 
-            DataRow recupera = Assert.Single(quemador.GetLotesRecovery("DVD-8001").Tables[0].AsEnumerable());
-            Assert.Equal("8000002", recupera["LoteID"]);
+            Db.Sql("UPDATE Lotes SET EstadoLoteID = 2, Respaldado = 1 WHERE LoteID = '8000000'");
+            DataRow[] recupera = quemador.GetLotesRecovery("DVD-8001").Tables[0].Select();
+            Assert.Equal(new Object[] { "8000000", "8000002" }, recupera.Select(r => r["LoteID"]));
+            Assert.Equal(Path.Combine(RutaFis, "8001/8000000/00002"), recupera[0]["pathLote"]);
             Assert.Empty(quemador.GetLotesRecovery("otro").Tables[0].Rows);
 
             Db.Sql("INSERT INTO CFG_CfgCliente VALUES (8001, 'DispositivoID', '8001')");

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Runtime.Loader;
 using Syvirix.WSImagenes;
 using Xunit;
 
@@ -22,14 +23,18 @@ namespace BusinessWsImagenes.Tests
         }
 
         [Fact]
-        public void AbreConexion_OpensTheConnection()
+        public void AbreConexion_OpensTheConnection_AsTheFirstCallOfAProcess()
         {
+            // A fresh copy of the library: nothing has set CDataAccessLayer.DbProvider in it yet.
+            AssemblyLoadContext contexto = new AssemblyLoadContext("primera", true);
+            Type tipo = contexto.LoadFromAssemblyPath(typeof(BusinessConexion).Assembly.Location).GetType(typeof(BusinessConexion).FullName);
+            using (DbConnection primera = (DbConnection)tipo.GetMethod("AbreConexion", new[] { typeof(String) }).Invoke(Activator.CreateInstance(tipo), new object[] { Db.Connection }))
             using (DbConnection con = new BusinessConexion().AbreConexion(Db.Connection, Db.Provider))
-            using (DbConnection otra = new BusinessConexion().AbreConexion(Db.Connection))
             {
+                Assert.Equal(ConnectionState.Open, primera.State);
                 Assert.Equal(ConnectionState.Open, con.State);
-                Assert.Equal(ConnectionState.Open, otra.State);
             }
+            contexto.Unload();
         }
 
         [Fact]
@@ -104,11 +109,12 @@ namespace BusinessWsImagenes.Tests
         [Fact]
         public void GetExtensiones_ListsTheActiveExtensions()
         {
-            Db.Sql("REPLACE INTO CFG_Extension VALUES (91, '.tif', NULL, 2048, 1), (92, '.old', NULL, NULL, 0)");
+            Db.Sql("REPLACE INTO CFG_Extension VALUES (91, '.tif', NULL, 2048, 1), (92, '.old', NULL, NULL, 0), (93, '.raw', NULL, NULL, 1)");
             clsExtension[] extensiones = new CargaExtension(Db.Provider, Db.Connection).GetExtensiones();
             clsExtension tif = extensiones.Single(e => e.ExtID == 91);
             Assert.Equal(".tif", tif.Descripcion);
             Assert.Equal(2048, tif.Sizemax);
+            Assert.Equal(0, extensiones.Single(e => e.ExtID == 93).Sizemax);
             Assert.DoesNotContain(extensiones, e => e.ExtID == 92);
         }
 

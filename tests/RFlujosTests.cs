@@ -24,7 +24,7 @@ namespace BusinessWsImagenes.Tests
                    "DELETE FROM TK_Instancia WHERE EstadoID = 11001; DELETE FROM TD11002; DELETE FROM DigitalizaMain WHERE TipoDocumentoID IN (11001, 11002)");
             Db.Sql("INSERT INTO TKF.Subproducto (FamiliaID, ProductoID, TipoExpediente, DescripcionFamilia, DescripcionProducto, DescripcionSubproducto, " +
                    "SIRHDestinoDigital, SIRHDestinoFisico, NombreSIRHDestinoFisico, EsDigitalizado, EsLote, NombreFolioLlave) VALUES " +
-                   "(11, 12, 11001, 'Fam', 'Prod', 'Sub1', 13, 14, 'Archivo', 0, 1, 'Poliza'), (11, 15, 11002, 'Fam', 'Prod', 'Sub2', 16, 17, NULL, 1, 0, NULL)");
+                   "(11, 12, 11001, 'Fam', 'Prod', 'Sub1', 13, 14, 'Archivo', 0, 1, 'Folio'), (11, 15, 11002, 'Fam', 'Prod', 'Sub2', 16, 17, NULL, 1, 0, 'Folio')");
             Db.Sql("DELETE FROM Dispositivos WHERE DevNoID = @p0; DELETE FROM CFG_CfgCliente WHERE ExpID = 3 AND Parametro = 'DispositivoID'", Dispositivo);
             Db.Sql("INSERT INTO Dispositivos (DevNoID, Descripcion, RutaFis, Capacidadmax) VALUES (@p0, 'd11', @p1, 1000000)", Dispositivo, Path.Combine(Path.GetTempPath(), "wsi11"));
             Db.Sql("INSERT INTO CFG_CfgCliente VALUES (3, 'DispositivoID', @p0)", Dispositivo.ToString());
@@ -32,27 +32,24 @@ namespace BusinessWsImagenes.Tests
         }
 
         [Fact]
-        public void CreaExpedientesND_StoresTheCaseDocument_ItsTrackingInstance_AndItsFolio()
+        public void CreaExpedientesND_StoresEachCaseDocument_ItsTrackingInstance_AndItsOwnFolio()
         {
             long docVal = Convert.ToInt64(Db.Sql("INSERT INTO DigitalizaMain (ProyectoID, TipoDocumentoID) VALUES (0, 11001); SELECT LAST_INSERT_ID()"));
-            DataTable filas = valija.ObtieneDTSubproducto(flujos.ObtieneIdTipoEsp(new[] { 11001 }));
+            DataTable filas = valija.ObtieneDTSubproducto(flujos.ObtieneIdTipoEsp(new[] { 11001, 11002 }));
             flujos.CreaExpedientesND(flujos.ObtieneESubproducto(filas), docVal, new BusinessWebScan(Db.Provider, Db.Connection));
 
-            long doc = Convert.ToInt64(Db.Sql("SELECT DocID FROM DigitalizaMain WHERE DocPID = @p0", docVal));
+            long doc = Convert.ToInt64(Db.Sql("SELECT MIN(DocID) FROM DigitalizaMain WHERE DocPID = @p0", docVal));
             String lote = Convert.ToString(Db.Sql("SELECT LoteID FROM DigitalizaMain WHERE DocID = @p0", doc));
             Assert.Equal("0|11002|1|1|0\\" + lote.Substring(0, 7) + "\\" + lote.Substring(7),
                 Db.Sql("SELECT CONCAT_WS('|', ProyectoID, TipoDocumentoID, Consecutivo, ErrorID, Ruta) FROM DigitalizaMain WHERE DocID = @p0", doc));
-            // The type's fields come without values: DocID and Fecha_Creacion are left to the database.
-            Assert.Equal("NULL", Db.Sql("SELECT Folio FROM TD11002 WHERE DocID = @p0 AND Fecha_Creacion IS NOT NULL", doc));
             Assert.Equal("3|" + Estado + "|0|Creación de expediente",
                 Db.Sql("SELECT CONCAT_WS('|', FlujoID, EstadoID, ExpID, Observaciones) FROM TK_Instancia WHERE Llave = @p0 AND Tipo = 0", doc));
-            // Its folio was handed out for its case type; the next one is a new folio.
-            const String folios = "SELECT GROUP_CONCAT(CONCAT_WS('|', Fecha, TipoExpID, Folio) ORDER BY FolioID) FROM TKF.Folio WHERE ExpID = 11001";
-            String primero = Convert.ToString(Db.Sql(folios));
-            Assert.StartsWith(DateTime.Now.ToString("yyyyMMdd") + "|11001|", primero);
+            // Each subproduct's folio, handed out for its case type, is in the field its NombreFolioLlave names.
+            Assert.Equal(DateTime.Now.ToString("yyyyMMdd") + "|11001,11002", Db.Sql("SELECT CONCAT(MAX(Fecha), '|', GROUP_CONCAT(TipoExpID ORDER BY FolioID)) FROM TKF.Folio WHERE ExpID BETWEEN 11000 AND 11999"));
+            String folios = Convert.ToString(Db.Sql("SELECT GROUP_CONCAT(Folio ORDER BY FolioID) FROM TKF.Folio WHERE ExpID BETWEEN 11000 AND 11999"));
+            Assert.Equal(folios, Db.Sql("SELECT GROUP_CONCAT(t.Folio ORDER BY d.DocID) FROM DigitalizaMain d JOIN TD11002 t ON t.DocID = d.DocID AND t.Fecha_Creacion IS NOT NULL WHERE d.DocPID = @p0", docVal));
             String siguiente = flujos.CreaFolio(11001);
-            Assert.Equal(primero + "," + DateTime.Now.ToString("yyyyMMdd") + "|11001|" + siguiente, Db.Sql(folios));
-            Assert.NotEqual(primero.Split('|')[2], siguiente);
+            Assert.DoesNotContain(siguiente, folios.Split(','));
         }
 
         [Fact]
@@ -62,9 +59,9 @@ namespace BusinessWsImagenes.Tests
             List<ESubproducto> subs = flujos.ObtieneESubproducto(valija.ObtieneDTSubproducto(flujos.ObtieneIdTipoEsp(new[] { 11001, 11002 })));
             Assert.Equal(new[] { "LN", "ED" }, subs.Select(s => s.TipoExpedienteCve));
             ESubproducto a = subs[0], b = subs[1];
-            Assert.Equal((11, 12, 11001, "Fam", "Prod", "Sub1", 13, 14, "Archivo", "Poliza"), (a.FamiliaID, a.ProductoID, a.TipoExpediente,
+            Assert.Equal((11, 12, 11001, "Fam", "Prod", "Sub1", 13, 14, "Archivo", "Folio"), (a.FamiliaID, a.ProductoID, a.TipoExpediente,
                 a.DescripcionFamilia, a.DescripcionProducto, a.DescripcionSubproducto, a.SIRHDestinoDigital, a.SIRHDestinoFisico, a.NombreSIRHDestinoFisico, a.NombreFolioLlave));
-            Assert.Equal((15, "", ""), (b.ProductoID, b.NombreSIRHDestinoFisico, b.NombreFolioLlave));
+            Assert.Equal((15, ""), (b.ProductoID, b.NombreSIRHDestinoFisico));
 
             Assert.Equal(new[] { 3, 2, 4, 0 }, new[] { TipoValijaEnum.VN, TipoValijaEnum.VD, TipoValijaEnum.VL, (TipoValijaEnum)9 }.Select(flujos.ExpIDVal));
             Assert.Equal(new[] { 3, 2, 3 }, new[] { TipoValijaEnum.VN, TipoValijaEnum.VD, TipoValijaEnum.VL }.Select(flujos.FlujoID));

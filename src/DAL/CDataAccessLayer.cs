@@ -13,9 +13,10 @@ namespace Syvirix.DAL
     public static class CDataAccessLayer
     {
         /// <summary>
-        /// Invariant name of the provider, as registered with DbProviderFactories.
+        /// Invariant name of the provider, as registered with DbProviderFactories; until a
+        /// business class sets it, the DbProvider appSetting.
         /// </summary>
-        public static String DbProvider { get; set; }
+        public static String DbProvider { get; set; } = System.Configuration.ConfigurationManager.AppSettings["DbProvider"];
 
         /// <summary>
         /// Factory of the current provider.
