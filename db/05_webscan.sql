@@ -240,4 +240,24 @@ BEGIN
   CALL CFG_OBTEN_CFGSCANNER(DescScanner);
 END //
 
+-- The listed documents (DocIDs: "|101|205") of type TipoDocID of case type ExpID with their field
+-- values: DocID and a column per field of the type, read from its table (CFG_TipoDocumento.Tabla).
+CREATE OR REPLACE PROCEDURE WEB_OBTIENECAMPOSXTIPODOCID(IN TipoDocID INT, IN ExpID INT, IN DocIDs TEXT)
+BEGIN
+  DECLARE vTabla VARCHAR(100);
+  DECLARE vCampos TEXT;
+  SELECT t.Tabla INTO vTabla FROM CFG_TipoDocumento t WHERE t.TipoDocumentoID = TipoDocID AND t.ExpID = ExpID;
+  IF vTabla IS NULL THEN
+    SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'El tipo de documento no tiene tabla de campos.';
+  END IF;
+  SELECT GROUP_CONCAT(CONCAT(', v.`', REPLACE(c.Nombre, '`', ''), '`') ORDER BY c.Orden, c.CampoID SEPARATOR '') INTO vCampos
+    FROM CFG_CamposTipoDocumento c WHERE c.TipoDocumentoID = TipoDocID AND c.Nombre <> 'DocID';
+  SET @wsi_sql = CONCAT('SELECT v.DocID', COALESCE(vCampos, ''), ' FROM `', REPLACE(vTabla, '`', ''), '` v',
+                        ' JOIN DigitalizaMain d ON d.DocID = v.DocID AND d.TipoDocumentoID = ?',
+                        ' WHERE FIND_IN_SET(v.DocID, REPLACE(?, ''|'', '','')) > 0 ORDER BY v.DocID');
+  PREPARE busca FROM @wsi_sql;
+  EXECUTE busca USING TipoDocID, DocIDs;
+  DEALLOCATE PREPARE busca;
+END //
+
 DELIMITER ;

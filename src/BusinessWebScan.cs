@@ -1527,12 +1527,20 @@ namespace Syvirix.WSImagenes
                 List<System.Data.Common.DbParameter> parameterNames = new List<System.Data.Common.DbParameter>();
                 if (BDbProvider == "System.Data.SqlClient")
                 {
-                    
+                    // The documents go as one text, each DocID after a "|": "|101|205".
+                    string sDocIDs = string.Empty;
+                    foreach (long DocID in lstDocID)
+                        sDocIDs = sDocIDs + "|" + DocID.ToString();
+                    CDataAddParam.AddParametro(ref parameterNames, TipoDocID, "TipoDocID", ParameterDirection.Input, DbType.Int32);
+                    CDataAddParam.AddParametro(ref parameterNames, ExpID, "ExpID", ParameterDirection.Input, DbType.Int32);
+                    CDataAddParam.AddParametro(ref parameterNames, sDocIDs, "DocIDs", ParameterDirection.Input, DbType.String);
                 }
                 else
                     return null;
 
-                return null;
+                if (Conexion == null)
+                    return CDataAccessLayer.ExecuteDataSet(ResourceProcedure.WEB_OBTIENECAMPOSXTIPODOCID, parameterNames, BDbProvider, BConnectionString);
+                return CDataAccessLayer.ExecuteDataSet(ResourceProcedure.WEB_OBTIENECAMPOSXTIPODOCID, parameterNames, Conexion, TimeoutComando);
             }
             catch (Exception ex)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
@@ -23,6 +24,7 @@ namespace BusinessWsImagenes.Tests
                    "(5003, @p0, 'Comprobante', 'COMP', 5001, 1, NULL, 0), (5004, @p0, 'Reverso', 'REV', 5002, 1, NULL, 0)", ExpId);
             Db.Sql("INSERT INTO CFG_CamposTipoDocumento (TipoDocumentoID, CampoID, Nombre, Descripcion, Orden, EsLlave) VALUES " +
                    "(5002, 1, 'Nombre', 'Nombre completo', 2, 0), (5002, 2, 'Curp', 'CURP', 1, 1)");
+            Db.Sql("DROP TABLE IF EXISTS Doc5002; CREATE TABLE Doc5002 (DocID BIGINT PRIMARY KEY, Curp VARCHAR(20), Nombre VARCHAR(50))");
             Db.Sql("DELETE FROM CFG_CfgCliente WHERE ExpID = @p0", ExpId);
             Db.Sql("INSERT INTO CFG_CfgCliente VALUES (@p0, 'CfgFolio', '5001'), (@p0, 'CfgFolioComp', '5002')", ExpId);
             Db.Sql("REPLACE INTO CFG_ConfigTerminal VALUES ('T5001', '127.0.0.1', @p0, 'scan5001', 1)", ExpId);
@@ -74,9 +76,8 @@ namespace BusinessWsImagenes.Tests
         [Fact]
         public void Documento_TypeInfoAndDelete_FromItsTableAndDigitalizaMain()
         {
-            Db.Sql("CREATE TABLE IF NOT EXISTS Doc5002 (DocID BIGINT PRIMARY KEY, Curp VARCHAR(20))");
             long docId = Convert.ToInt64(Db.Sql("INSERT INTO DigitalizaMain (ProyectoID, TipoDocumentoID) VALUES (@p0, 5002); SELECT LAST_INSERT_ID()", ExpId));
-            Db.Sql("INSERT INTO Doc5002 VALUES (@p0, 'CURP1')", docId);
+            Db.Sql("INSERT INTO Doc5002 (DocID, Curp) VALUES (@p0, 'CURP1')", docId);
             BusinessWebScan scan = new BusinessWebScan(Db.Provider, Db.Connection);
 
             Assert.Equal(5002, Convert.ToInt32(scan.ObtenerTipoDocId(docId).Tables[0].Rows[0]["TipoDocumentoID"]));
@@ -93,6 +94,25 @@ namespace BusinessWsImagenes.Tests
             }
             Assert.Equal(0L, Convert.ToInt64(Db.Sql("SELECT COUNT(*) FROM DigitalizaMain WHERE DocID = @p0", docId)));
             Assert.Equal(0L, Convert.ToInt64(Db.Sql("SELECT COUNT(*) FROM Doc5002 WHERE DocID = @p0", docId)));
+        }
+
+        [Fact]
+        public void ObtieneCamposXTipoDocID_GivesTheListedDocumentsOfTheType_WithTheirFields()
+        {
+            long[] docs = new long[3];
+            for (int i = 0; i < docs.Length; i++)
+            {
+                docs[i] = Convert.ToInt64(Db.Sql("INSERT INTO DigitalizaMain (ProyectoID, TipoDocumentoID) VALUES (@p0, 5002); SELECT LAST_INSERT_ID()", ExpId));
+                Db.Sql("INSERT INTO Doc5002 VALUES (@p0, @p1, @p2)", docs[i], "CURP" + i, "Nombre" + i);
+            }
+            BusinessWebScan scan = new BusinessWebScan(Db.Provider, Db.Connection);
+            DataTable campos = scan.ObtieneCamposXTipoDocID(5002, ExpId, new List<long> { docs[2], docs[0] }).Tables[0];
+            Assert.Equal(new[] { "DocID", "Curp", "Nombre" }, campos.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(new[] { docs[0] + "|CURP0|Nombre0", docs[2] + "|CURP2|Nombre2" }, campos.AsEnumerable().Select(r => String.Join("|", r.ItemArray)));
+
+            // A type whose table holds the rows, none of them a document of that type.
+            Db.Sql("INSERT INTO CFG_TipoDocumento (TipoDocumentoID, ExpID, Descripcion, Tabla) VALUES (5005, @p0, 'Otro', 'Doc5002')", ExpId);
+            Assert.Empty(scan.ObtieneCamposXTipoDocID(5005, ExpId, new List<long> { docs[0], docs[1] }).Tables[0].Rows);
         }
 
         [Fact]

@@ -800,6 +800,12 @@ namespace BusinessWsImagenes {
             }
         }
         
+        internal static string WEB_OBTIENECAMPOSXTIPODOCID {
+            get {
+                return ResourceManager.GetString("WEB_OBTIENECAMPOSXTIPODOCID", resourceCulture);
+            }
+        }
+        
         internal static string WEB_ProcesaLD {
             get {
                 return ResourceManager.GetString("WEB_ProcesaLD", resourceCulture);
