@@ -106,13 +106,6 @@ BEGIN
   VALUES (iproyectoid, sLoteidnvo, sconsecutivonvo, TipoDocumentoID, Nombre, ErrorID, EstadoID);
 END //
 
--- Sets a batch's NumDoctos to the documents it holds.
-CREATE OR REPLACE PROCEDURE WSI_UPLOTES_TOTALDOC(IN sLoteID VARCHAR(20))
-BEGIN
-  UPDATE Lotes l SET l.NumDoctos = (SELECT COUNT(*) FROM DigitalizaMain d WHERE d.LoteID = sLoteID)
-   WHERE l.LoteID = sLoteID;
-END //
-
 -- The image status (ErrorID) of DocIdRef, of its children when EsDocPadre, and of the documents
 -- in xmlDocs (<Rows><Row docId=".."/></Rows>); DocID, when not 0, is the document it replaces.
 CREATE OR REPLACE PROCEDURE WEB_UPDATESTATUSIMAGE(IN ProyectoID INT, IN DocID BIGINT, IN DocIdRef BIGINT,

@@ -12,16 +12,6 @@ ALTER TABLE CFG_TipoDocumento ADD COLUMN IF NOT EXISTS Separador BIT NOT NULL DE
 ALTER TABLE CFG_CamposTipoDocumento ADD COLUMN IF NOT EXISTS LongMin INT NOT NULL DEFAULT 1;
 ALTER TABLE CFG_CamposTipoDocumento ADD COLUMN IF NOT EXISTS Mostrar BIT NOT NULL DEFAULT 1;
 
--- Stored versions of a document's file: a replacement adds a version (storage version 3 names
--- the file <DocID>.<Version>), each with its own extension.
-CREATE TABLE IF NOT EXISTS VersionArchivo (
-  DocID BIGINT NOT NULL,
-  Version INT NOT NULL,
-  ExtID INT NULL,
-  Fecha DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  PRIMARY KEY (DocID, Version)
-);
-
 -- The viewer's consultations of offline documents: the case's parent document, the offline
 -- request (HSM_SolicitudFL, db/08_hsm.sql) it gave or found, who asked and from where.
 CREATE TABLE IF NOT EXISTS HSM_HistConsultasFL (
@@ -96,22 +86,22 @@ END //
 
 -- The document types (first result) and their fields (second). BusinessTiposDoc reads both by
 -- position: types 1 TipoDocID, 2 TipoDocPID, 4 Descripcion, 5 EsObligatorio, 6 Orden, 7 Activo,
--- 20 Separador, 24 Tabla; fields 2 to 14, 16 and 18 (Tabla). The other columns are type
--- attributes that are not stored here.
+-- 20 Separador, 24 Tabla; fields 2 to 14, 16 and 18 (Tabla). Jerarquia, Img, ExtID, CodigoID,
+-- ObligatorioRFormas and EsPredeterminado are not stored here.
 CREATE OR REPLACE PROCEDURE WEB_GETTIPOSDOCUMENTO(IN ExpedienteID INT, IN TipoDocID INT)
 BEGIN
   SELECT t.ExpID, t.TipoDocumentoID AS TipoDocID, COALESCE(t.TipoDocPID, 0) AS TipoDocPID, NULL AS DocID,
          t.Descripcion, t.EsObligatorio, t.Orden AS OrdenDigitalizacion, t.Activo,
-         NULL AS Jerarquia, NULL AS Captura, NULL AS Guardarse, NULL AS Img, NULL AS ExtID, NULL AS CodigoID,
-         NULL AS Nombre, NULL AS Clon, NULL AS TipoDocClon, NULL AS NombreMostrar, NULL AS EnvioImg,
-         NULL AS ResolucionID, t.Separador, NULL AS ObligatorioRFormas, NULL AS EsPredeterminado,
-         NULL AS MultiTiff, t.Tabla
+         NULL AS Jerarquia, t.Captura, t.Guardarse, NULL AS Img, NULL AS ExtID, NULL AS CodigoID,
+         t.Nombre, t.Clon, t.TipoDocClon, t.NombreMostrar, t.EnvioImg,
+         t.ResolucionID, t.Separador, NULL AS ObligatorioRFormas, NULL AS EsPredeterminado,
+         t.MultiTiff, t.Tabla
     FROM CFG_TipoDocumento t
    WHERE (ExpedienteID IS NULL OR t.ExpID = ExpedienteID) AND (TipoDocID IS NULL OR t.TipoDocumentoID = TipoDocID)
    ORDER BY t.ExpID, t.Orden, t.TipoDocumentoID;
   SELECT c.TipoDocumentoID, t.ExpID, c.CampoID, c.Nombre, c.Descripcion AS NombreCampo,
-         c.TipoDato, c.Longitud AS LongMax, c.LongMin, c.Obligatorio, c.Mostrar, NULL AS Mascara, NULL AS Regla,
-         NULL AS Accion, NULL AS PedirScaner, NULL AS PermisoID, NULL AS TipoDatoIDCliente,
+         c.TipoDato, c.Longitud AS LongMax, c.LongMin, c.Obligatorio, c.Mostrar, c.Mascara, c.Regla,
+         c.Accion, c.PedirScaner, c.PermisoID, c.TipoDato AS TipoDatoIDCliente,
          c.EsLlave AS CampoLlaveConsulta, c.Orden AS OrdenMostrar, t.Tabla
     FROM CFG_CamposTipoDocumento c JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = c.TipoDocumentoID
    WHERE (ExpedienteID IS NULL OR t.ExpID = ExpedienteID) AND (TipoDocID IS NULL OR t.TipoDocumentoID = TipoDocID)
@@ -167,22 +157,6 @@ BEGIN
     JOIN CFG_TipoDocumento t ON t.TipoDocumentoID = d.TipoDocumentoID AND t.Separador = 0
     LEFT JOIN CFG_Extension e ON e.ExtID = d.ExtID
    ORDER BY d.DocPID, d.Consecutivo, d.DocID;
-END //
-
--- File versions. ACCION 1: the versions of {"DocID":n} with their extensions; otherwise a new
--- version of {"DocID":n,"ExtID":m}, whose number it returns.
-CREATE OR REPLACE PROCEDURE Inserta_VersionArchivo(IN ACCION BIGINT, IN JSON TEXT)
-BEGIN
-  DECLARE vDocID BIGINT DEFAULT JSON_VALUE(JSON, '$.DocID');
-  IF ACCION = 1 THEN
-    SELECT v.DocID, v.Version, e.Descripcion AS Extension, v.Fecha
-      FROM VersionArchivo v LEFT JOIN CFG_Extension e ON e.ExtID = v.ExtID
-     WHERE v.DocID = vDocID ORDER BY v.Version;
-  ELSE
-    INSERT INTO VersionArchivo (DocID, Version, ExtID)
-    SELECT vDocID, COALESCE(MAX(v.Version), 0) + 1, JSON_VALUE(JSON, '$.ExtID') FROM VersionArchivo v WHERE v.DocID = vDocID;
-    SELECT MAX(v.Version) AS Version FROM VersionArchivo v WHERE v.DocID = vDocID;
-  END IF;
 END //
 
 -- A batch's device root (RutaFis), storage version and a path to build its folder from: for
