@@ -67,13 +67,17 @@ BEGIN
   SELECT l.LoteID, l.ProyectoID, l.FechaCreacion FROM Lotes l ORDER BY l.LoteID DESC LIMIT 1;
 END //
 
--- Online batches before UltimoLote not yet backed up to a disc. Ruta: for version 1 the relative
--- path of the batch's first file, as HSM_GETRUTALOTE gives it (ToolHSM.GetRutaLote takes its folder).
+-- The relative path of a batch's first file: a version-1 batch's folder is that file's
+-- (ToolHSM.GetRutaLote, BusinessHSMTool.HSM_GetRutaLotePackage).
+CREATE OR REPLACE FUNCTION WSI_RUTAPRIMERARCHIVO(LoteID VARCHAR(20)) RETURNS VARCHAR(500) READS SQL DATA
+  RETURN (SELECT d.Ruta FROM DigitalizaMain d WHERE d.LoteID = LoteID AND d.Ruta <> 'separador' ORDER BY d.DocID LIMIT 1);
+
+-- Online batches before UltimoLote not yet backed up to a disc. Ruta: for version 1 the batch's
+-- first file (WSI_RUTAPRIMERARCHIVO), as HSM_GETRUTALOTE gives it.
 CREATE OR REPLACE PROCEDURE HSM_GETLOTESBACKUP(IN UltimoLote VARCHAR(20))
 BEGIN
   SELECT l.ProyectoID, l.LoteID, l.Version,
-         IF(l.Version = 1, (SELECT g.Ruta FROM DigitalizaMain g WHERE g.LoteID = l.LoteID AND g.Ruta <> 'separador'
-           ORDER BY g.DocID LIMIT 1), l.Ruta) AS Ruta, d.RutaFis, l.DevNoID, l.NumDoctos, l.SizePackage
+         IF(l.Version = 1, WSI_RUTAPRIMERARCHIVO(l.LoteID), l.Ruta) AS Ruta, d.RutaFis, l.DevNoID, l.NumDoctos, l.SizePackage
     FROM Lotes l JOIN Dispositivos d ON d.DevNoID = l.DevNoID
    WHERE l.LoteID < UltimoLote AND l.Respaldado = 0 AND l.EstadoLoteID = 1
    ORDER BY l.LoteID;
@@ -83,8 +87,7 @@ END //
 CREATE OR REPLACE PROCEDURE HSM_GET_ETIQUETADVDXDESC(IN Etiqueta VARCHAR(200))
 BEGIN
   SELECT l.ProyectoID, l.LoteID, l.Version,
-         IF(l.Version = 1, (SELECT g.Ruta FROM DigitalizaMain g WHERE g.LoteID = l.LoteID AND g.Ruta <> 'separador'
-           ORDER BY g.DocID LIMIT 1), l.Ruta) AS Ruta, d.RutaFis, l.DevNoID, l.NumDoctos, l.SizePackage, m.CDID, m.Descripcion
+         IF(l.Version = 1, WSI_RUTAPRIMERARCHIVO(l.LoteID), l.Ruta) AS Ruta, d.RutaFis, l.DevNoID, l.NumDoctos, l.SizePackage, m.CDID, m.Descripcion
     FROM HSM_MediosOffLine m JOIN Lotes l ON l.CDID = m.CDID JOIN Dispositivos d ON d.DevNoID = l.DevNoID
    WHERE m.Descripcion = Etiqueta
    ORDER BY l.LoteID;

@@ -160,13 +160,12 @@ BEGIN
 END //
 
 -- A batch's device root (RutaFis), storage version and a path to build its folder from: for
--- version 1 the relative path of its first file (the folder is that file's), else the same
+-- version 1 the relative path of its first file (WSI_RUTAPRIMERARCHIVO, db/08), else the same
 -- column, which versions 2 and 3 leave unread.
 CREATE OR REPLACE PROCEDURE HSM_GETRUTALOTE(IN LoteID VARCHAR(20), IN ProyectoID INT)
 BEGIN
   SELECT v.RutaFis, l.ProyectoID, l.LoteID, l.Version,
-         (SELECT d.Ruta FROM DigitalizaMain d WHERE d.LoteID = l.LoteID AND d.Ruta <> 'separador'
-           ORDER BY d.DocID LIMIT 1) AS ruta
+         WSI_RUTAPRIMERARCHIVO(l.LoteID) AS ruta
     FROM Lotes l LEFT JOIN Dispositivos v ON v.DevNoID = l.DevNoID
    WHERE l.LoteID = LoteID AND l.ProyectoID = ProyectoID;
 END //
