@@ -104,7 +104,7 @@ namespace Syvirix.WSImagenes
                     // sent as this parameter.
                     CDataAddParam.AddParametro(ref paramList, DispositivoId, "DevNoID", ParameterDirection.Input, DbType.Int16);
                 }
-                return CDataAccessLayer.ExecuteDataSet(ResourceProcedure.WEB_OBTENDVNOID, paramList, BDbProvider, BConnectionString).ToString();
+                return CDataAccessLayer.ExecuteDataSet(ResourceProcedure.WEB_OBTENDVNOID, paramList, BDbProvider, BConnectionString).Tables[0].Rows[0]["RutaFis"].ToString();
             }
             catch (Exception ex)
             {

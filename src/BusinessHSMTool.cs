@@ -140,10 +140,9 @@ namespace Syvirix.WSImagenes
                             {
                                 throw new Exception("Error al obtner la ruta del lote (incongruencia con la Version No.1");
                             }
-                            // IndexOf <= 0 rejects a RutaFis with no backslash and one that starts
-                            // with a backslash, so a UNC path such as \\server\share fails this
-                            // check.
-                            if (DSRutaLote.Tables[0].Rows[0]["RutaFis"].ToString().IndexOf("\\") <= 0)
+                            // IndexOf < 0 rejects a RutaFis with no backslash; one that starts
+                            // with a backslash, a UNC path such as \\server\share, passes.
+                            if (DSRutaLote.Tables[0].Rows[0]["RutaFis"].ToString().IndexOf("\\") < 0)
                             {
                                 throw new Exception("La ruta no esta configurada para el Lote ver.1. Comuniquese con el administrador");
                             }
@@ -314,8 +313,10 @@ namespace Syvirix.WSImagenes
                 //Joinean la tabla general de docid con los campos para enviarlo al reporting.
                 System.Data.DataTable dtFinal;
                 dtFinal = new System.Data.DataTable();
-                // Only the first per-type field table is joined, so documents of later types find
-                // no match and are left out of the report.
+                // The field tables of every type are merged into the first, so documents of all
+                // types find their match.
+                for (int t = 1; t < dtCampos.Tables.Count; t++)
+                    dtCampos.Tables[0].Merge(dtCampos.Tables[t]);
                 dtFinal = this.JoinTablas(ds.Tables[0], dtCampos.Tables[0]);
 
 

@@ -48,6 +48,14 @@ namespace Syvirix.WSImagenes
                 strPublicKeySource = row["PublicKey"].ToString();
                 strPrivateKeyPairSource = row["Keypair"].ToString();
 
+                // The same algorithm for each id as Decryp: 1 DES, 2 RSA, otherwise AES.
+                switch (CifradoID)
+                {
+                    case 1:
+                        return new DES().Encrypt(Imagen, strPublicKeySource, strPrivateKeyPairSource, ref strError);
+                    case 2:
+                        return new RSA().Encrypt(Imagen, strPublicKeySource, ref strError);
+                }
                 AES aes = new AES();
                 return aes.Encrypt(Imagen, strPublicKeySource, strPrivateKeyPairSource, ref strError);
             };

@@ -55,7 +55,7 @@ namespace Syvirix.WSImagenes
                 DbTransaction tran = connection.BeginTransaction(IsolationLevel.Serializable);
                 try
                 {
-                    if (CDataAccessLayer.DbProvider == "System.Data.SqlClient")
+                    if (BDbProvider == "System.Data.SqlClient")
                     {
                         CDataAddParam.AddParametro(ref parametros, docId, "DocID", ParameterDirection.Input, DbType.Int64);
                         CDataAddParam.AddParametro(ref parametros, tipoDocIdAnterior, "TipoDocDesc", ParameterDirection.Input, DbType.Int16);
@@ -75,7 +75,7 @@ namespace Syvirix.WSImagenes
 
                     if (usaValija)
                     {
-                        if (CDataAccessLayer.DbProvider == "System.Data.SqlClient")
+                        if (BDbProvider == "System.Data.SqlClient")
                         {
                             CDataAddParam.AddParametro(ref parametros, docId, "DocIdD", ParameterDirection.Input, DbType.Int64);
                             // The identity number is sent as a string even though it is an int.
@@ -151,7 +151,7 @@ namespace Syvirix.WSImagenes
                 LoteDocs docs = new LoteDocs();
                 docs.Documentos.AddRange(documentos);
                 List<DbParameter> parametros = new List<DbParameter>();
-                switch (CDataAccessLayer.DbProvider) {
+                switch (BDbProvider) {
                     case "System.Data.SqlClient":
                         CDataAddParam.AddParametro(ref parametros, docId, "DocId", ParameterDirection.Input, DbType.Int64);
                         CDataAddParam.AddParametro(ref parametros, tipoDocId, "TipoDocId", ParameterDirection.Input, DbType.Int16);

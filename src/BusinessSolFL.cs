@@ -167,9 +167,7 @@ namespace Syvirix.WSImagenes
             try
             {
                 
-                // This reads the static provider, so a later instance built with another provider
-                // changes what this method sends.
-                if (CDataAccessLayer.DbProvider == "System.Data.SqlClient")
+                if (BDbProvider == "System.Data.SqlClient")
                 {
                     CDataAddParam.AddParametro(ref lstParameters, LoteID, "LoteID", ParameterDirection.Input, DbType.String);
                     CDataAddParam.AddParametro(ref lstParameters, ProyectoID, "ProyectoID", ParameterDirection.Input, DbType.Int32);

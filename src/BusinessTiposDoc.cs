@@ -88,6 +88,9 @@ namespace Syvirix.WSImagenes
                 // position, so any change to the procedure's column order shifts every mapping
                 // below.
                 ds = oBVisor.TiposDocumento();
+                // Only the types of the requested project (column 0, its ExpID) are kept.
+                foreach (DataRow drOtro in ds.Tables[0].Select(ds.Tables[0].Columns[0].ColumnName + " <> " + ProyID.ToString()))
+                    ds.Tables[0].Rows.Remove(drOtro);
 
                 int i = 0;
                 int x = 0;

@@ -495,7 +495,7 @@ namespace Syvirix.WSImagenes
                 {
                     throw new Exception("Error en la configuración del flujo [" + flujoID + "] del tracking, No existe un estado inicial. Consulte a su administrador");
                 }
-                else if (ds.Tables.Count > 1)
+                else if (ds.Tables[0].Rows.Count > 1)
                 {
                     throw new Exception("Error en la configuración del flujo [" + flujoID + "] del tracking, Existe mas de un estado inicial configuado. Consulte a su administrador");
                 }
@@ -1279,10 +1279,7 @@ namespace Syvirix.WSImagenes
             {
 
                 List<DbParameter> lParametros = new List<DbParameter>();
-                // Unlike the other methods, this one checks the static
-                // CDataAccessLayer.DbProvider, which the most recently built instance may have
-                // changed.
-                if (CDataAccessLayer.DbProvider == "System.Data.SqlClient")
+                if (this.BDbProvider == "System.Data.SqlClient")
                 {
                     CDataAddParam.AddParametro(ref lParametros, eventoID, "iEventoID", ParameterDirection.Input, DbType.Int32);
                     CDataAddParam.AddParametro(ref lParametros, registros, "iRegistros", ParameterDirection.Input, DbType.Int32);

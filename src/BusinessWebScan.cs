@@ -1384,7 +1384,7 @@ namespace Syvirix.WSImagenes
             List<System.Data.Common.DbParameter> parameterNames = new List<System.Data.Common.DbParameter>();
             try
             {
-                if (CDataAccessLayer.DbProvider == "System.Data.SqlClient")
+                if (BDbProvider == "System.Data.SqlClient")
                 {
                     datacatalogo = CDataAccessLayer.ExecuteSQLDataSet(accion.Replace("'NULL'", "NULL"), BDbProvider, BConnectionString);
                 }

@@ -122,6 +122,9 @@ namespace Syvirix.WSImagenes
                     int i = 0;
 
                     DataSet ds = ObtieneCatExtensiones();
+                    // Another provider runs nothing: no extensions.
+                    if (ds == null)
+                        return null;
 
                     // When the result has no tables, the array stays null and the loop below
                     // throws. When the table has no rows, the result is an empty array.

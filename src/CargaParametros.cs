@@ -176,7 +176,8 @@ namespace Syvirix.WSImagenes
         }
         /// <summary>
         /// Reads the RutaEsquema parameter of the client configuration and returns the contents of
-        /// the file at that path. Returns an empty string when the query yields no tables.
+        /// the file at that path. Returns an empty string when the query yields no tables or no
+        /// RutaEsquema row.
         /// </summary>
         public String ObtieneEsquema(Int32 expId)
         {
@@ -186,9 +187,11 @@ namespace Syvirix.WSImagenes
                 {
                     if (ds != null && ds.Tables.Count > 0)
                     {
-                        // Expects exactly one row whose Parametro is RutaEsquema; only the first
-                        // match is used.
+                        // Expects one row whose Parametro is RutaEsquema; only the first match is
+                        // used, and without one the result is an empty string.
                         DataRow[] result = ds.Tables[0].AsEnumerable().Where(tbl => tbl.Field<String>("Parametro").Equals("RutaEsquema")).ToArray();
+                        if (result.Length == 0)
+                            return string.Empty;
 
                         // The path is taken by position from the second column, so the column
                         // order of the procedure's result matters.
@@ -265,9 +268,9 @@ namespace Syvirix.WSImagenes
             try
             {
                 List<clsCatResolucion> lst = null;
-                // DBNull or an empty value leaves the parameter out, so the procedure runs without
-                // a filter on iResolucionID.
-                if (this.BDbProvider == "System.Data.SqlClient" && iResolucionID != DBNull.Value && !string.IsNullOrEmpty(iResolucionID.ToString()))
+                // Null, DBNull or an empty value leaves the parameter out, so the procedure runs
+                // without a filter on iResolucionID.
+                if (this.BDbProvider == "System.Data.SqlClient" && iResolucionID != DBNull.Value && !string.IsNullOrEmpty(Convert.ToString(iResolucionID)))
                 {
                     CDataAddParam.AddParametro(ref _list, iResolucionID, "iResolucionID", ParameterDirection.Input, DbType.Int32);
                 }

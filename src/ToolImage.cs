@@ -254,6 +254,9 @@ namespace Syvirix.WSImagenes
             int nNewHeight = 0;
             Bitmap tmpBitmap = null;
             Bitmap bmpBitmap = null;
+            Graphics graphics = null;
+            ImageAttributes attributes = null;
+            Bitmap bitmapBitonal = null;
 
             try
             {
@@ -266,12 +269,12 @@ namespace Syvirix.WSImagenes
 
                     // Create the new bitmap and associated graphics object
                     bmpBitmap = new Bitmap(nNewWidth, nNewHeight);
-                    Graphics graphics = Graphics.FromImage(bmpBitmap);
+                    graphics = Graphics.FromImage(bmpBitmap);
 
                     Rectangle rectDestination = new Rectangle(0, 0, nNewWidth, nNewHeight);
                     Rectangle srcRect = new Rectangle(0, 0, nNewWidth, nNewHeight);
 
-                    ImageAttributes attributes = new ImageAttributes();
+                    attributes = new ImageAttributes();
                     ColorMatrix cm = null;
 
                     cm = new System.Drawing.Imaging.ColorMatrix(new float[][] {
@@ -288,12 +291,13 @@ namespace Syvirix.WSImagenes
 
                     // Store the resized and original image with the indicated format tag
                     Bitmap bitmap = ConvertToGrayscale(bmpBitmap);
-                    bmpBitmap = null;
+                    graphics.Dispose();
+                    bmpBitmap.Dispose();
                     bmpBitmap = bitmap;
 
                     graphics.Dispose();
 
-                    Bitmap bitmapBitonal = ConvertToBitonal(bmpBitmap);
+                    bitmapBitonal = ConvertToBitonal(bmpBitmap);
 
                     ImageCodecInfo vImageCodecInfo = GetEncoderInfo("image/tiff");
                     System.Drawing.Imaging.Encoder vEncoder = System.Drawing.Imaging.Encoder.Compression;
@@ -310,6 +314,15 @@ namespace Syvirix.WSImagenes
             {
                 throw;
             }
+            finally
+            {
+                // The RGB copy, the grayscale bitmap, the bitonal one and the drawing objects.
+                tmpBitmap?.Dispose();
+                bmpBitmap?.Dispose();
+                bitmapBitonal?.Dispose();
+                attributes?.Dispose();
+                graphics?.Dispose();
+            }
         }
         
         /// <summary>
@@ -322,10 +335,10 @@ namespace Syvirix.WSImagenes
             try
             {
                 MemoryStream ms = new MemoryStream();
-                byte[] block = new byte[stream.Length];
+                byte[] block = new byte[4096];
                 int l = stream.Read(block, 0, block.Length);
 
-                if (l > 0)
+                while (l > 0)
                 {
                     ms.Write(block, 0, l);
                     l = stream.Read(block, 0, block.Length);

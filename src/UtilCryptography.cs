@@ -35,13 +35,15 @@ namespace Syvirix.WSImagenes
         {
             try
             {
-                MemoryStream ms = new MemoryStream(Convert.FromBase64String(String));
+                using MemoryStream ms = new MemoryStream(Convert.FromBase64String(String));
                 byte[] key = System.Text.Encoding.ASCII.GetBytes(EncryptionKey);
-                DESCryptoServiceProvider des = new DESCryptoServiceProvider();
-                CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(key,IV),
+                using DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+                using CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(key,IV),
                   CryptoStreamMode.Read);
-                StreamReader sr = new StreamReader(cs);
-                string val = sr.ReadLine();
+                using StreamReader sr = new StreamReader(cs);
+                // The whole text, less the line break that Encrypt's WriteLine ends it with.
+                string val = sr.ReadToEnd();
+                if (val.EndsWith("\n")) val = val.Remove(val.Length - (val.EndsWith("\r\n") ? 2 : 1));
                 sr.Close(); sr.Dispose();
                 cs.Close(); cs.Dispose();
                 ms.Close(); ms.Dispose();
@@ -61,12 +63,12 @@ namespace Syvirix.WSImagenes
         {
             try
             {
-                MemoryStream ms = new MemoryStream();
+                using MemoryStream ms = new MemoryStream();
                 byte[] key = System.Text.Encoding.ASCII.GetBytes(EncryptionKey);
-                DESCryptoServiceProvider des = new DESCryptoServiceProvider();
-                CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(key,IV),
+                using DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+                using CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(key,IV),
                     CryptoStreamMode.Write);
-                StreamWriter sw = new StreamWriter(cs);
+                using StreamWriter sw = new StreamWriter(cs);
                 sw.WriteLine(String);
                 sw.Close(); sw.Dispose();
                 cs.Close(); cs.Dispose();

@@ -67,14 +67,14 @@ namespace BusinessWsImagenes.Tests
         }
 
         [Fact]
-        public void ObtieneEsquema_ReadsTheFileNamedByRutaEsquema_AndFailsWithoutIt()
+        public void ObtieneEsquema_ReadsTheFileNamedByRutaEsquema_AndIsEmptyWithoutIt()
         {
             String archivo = Path.GetTempFileName();
             File.WriteAllText(archivo, "<xs:schema/>");
             Db.Sql("INSERT INTO CFG_CfgCliente VALUES (@p0, 'RutaEsquema', @p1)", ExpId, archivo);
             CargaParametros carga = new CargaParametros(Db.Connection);
             Assert.Equal("<xs:schema/>", carga.ObtieneEsquema(ExpId));
-            Assert.ThrowsAny<Exception>(() => carga.ObtieneEsquema(-1));
+            Assert.Equal(String.Empty, carga.ObtieneEsquema(-1));
         }
 
         [Fact]
@@ -103,7 +103,7 @@ namespace BusinessWsImagenes.Tests
             CargaParametros carga = new CargaParametros("MySqlConnector", Db.Connection);
             Assert.Null(carga.CargaCFGScanner("fi-7160"));
             Assert.ThrowsAny<Exception>(() => carga.CargaParametrosCliente(ExpId));
-            Assert.Throws<NullReferenceException>(() => new CargaExtension("MySqlConnector", Db.Connection).GetExtensiones());
+            Assert.Null(new CargaExtension("MySqlConnector", Db.Connection).GetExtensiones());
         }
 
         [Fact]

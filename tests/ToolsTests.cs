@@ -3,6 +3,8 @@ using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using BusinessWsImagenes.DataObject;
@@ -107,6 +109,12 @@ namespace BusinessWsImagenes.Tests
             ToolImage.HSM_SaveFile(archivo, datos);
             Assert.Throws<IOException>(() => ToolImage.HSM_SaveFile(archivo, datos));
             using (FileStream fs = File.OpenRead(archivo)) Assert.Equal(datos, ToolImage.getByte(fs));
+            // A stream without Length that gives its bytes in more than one read.
+            byte[] grande = Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray();
+            MemoryStream comprimido = new MemoryStream();
+            using (GZipStream gz = new GZipStream(comprimido, CompressionMode.Compress, true)) gz.Write(grande, 0, grande.Length);
+            comprimido.Position = 0;
+            using (GZipStream gz = new GZipStream(comprimido, CompressionMode.Decompress)) Assert.Equal(grande, ToolImage.getByte(gz));
 
             ToolImage.HSM_DelFile(archivo);
             Assert.False(File.Exists(archivo));

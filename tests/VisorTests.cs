@@ -11,7 +11,7 @@ namespace BusinessWsImagenes.Tests
     public class VisorTests
     {
         private const int Proy = 9100;
-        private const String RutaFis = "/tmp/wsi9100\\hsm";
+        private const String RutaFis = "/tmp/wsi9100\\hsm", Unc = "\\\\srv\\img";
         private const String Licencia = "license is not valid for Aspose.Pdf";
         private readonly BusinessHSMTool tool = new BusinessHSMTool(Db.Provider, Db.Connection);
 
@@ -21,7 +21,7 @@ namespace BusinessWsImagenes.Tests
             Db.Sql("DELETE FROM HSM_SolicitudFL WHERE ProyectoID = @p0", Proy);
             Db.Sql("DELETE FROM DigitalizaMain WHERE ProyectoID = @p0", Proy);
             Db.Sql("DELETE FROM Lotes WHERE ProyectoID = @p0", Proy);
-            Db.Sql("REPLACE INTO Dispositivos (DevNoID, Descripcion, RutaFis, Capacidadmax) VALUES (9100, 'v', @p0, 1000), (9101, 'sin', '/tmp/wsi9101', 1000)", RutaFis);
+            Db.Sql("REPLACE INTO Dispositivos (DevNoID, Descripcion, RutaFis, Capacidadmax) VALUES (9100, 'v', @p0, 1000), (9101, 'sin', '/tmp/wsi9101', 1000), (9102, 'unc', @p1, 1000)", RutaFis, Unc);
         }
 
         private static long Documento(String lote, int tipo, long padre, String ruta)
@@ -58,6 +58,9 @@ namespace BusinessWsImagenes.Tests
             Assert.Equal(Path.Combine(RutaFis, "9100", "9100V1"), tool.HSM_GetRutaLotePackage(Proy, "9100V1"));
             Assert.Equal(Path.Combine(RutaFis, "9100\\9100V2"), tool.HSM_GetRutaLotePackage(Proy, "9100V2"));
             Assert.Equal(Path.Combine(RutaFis, "9100\\9100V3"), tool.HSM_GetRutaLotePackage(Proy, "9100V3"));
+            // A version-1 device on a network share: its RutaFis begins with a backslash.
+            Lote("9100U", 1, 9102, Path.Combine("9100", "9100U", "a.tif"));
+            Assert.Equal(Path.Combine(Unc, "9100", "9100U"), tool.HSM_GetRutaLotePackage(Proy, "9100U"));
 
             Lote("9100P", 1, 9100, "Package");
             Lote("9100B", 1, 9101, "9100/9100B/a.tif");

@@ -9,6 +9,23 @@ namespace SyviRix.Criptografia
     /// </summary>
     public class DES
     {
+        public byte[] Encrypt(byte[] data, string publicKey, string keypair, ref string error)
+        {
+            try
+            {
+                using (System.Security.Cryptography.DES des = System.Security.Cryptography.DES.Create())
+                {
+                    des.Key = Convert.FromBase64String(publicKey);
+                    return des.EncryptCbc(data, Convert.FromBase64String(keypair));
+                }
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+                return null;
+            }
+        }
+
         public byte[] Decrypt(byte[] data, string publicKey, string keypair, ref string error)
         {
             try

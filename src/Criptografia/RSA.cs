@@ -13,6 +13,31 @@ namespace SyviRix.Criptografia
     /// </summary>
     public class RSA
     {
+        public byte[] Encrypt(byte[] data, string publicKey, ref string error)
+        {
+            try
+            {
+                using (System.Security.Cryptography.RSA rsa = System.Security.Cryptography.RSA.Create())
+                using (MemoryStream cifrado = new MemoryStream())
+                {
+                    rsa.FromXmlString(publicKey);
+                    // The largest chunk that OAEP (SHA-1) takes: the key's size less 42 bytes.
+                    int bloque = rsa.KeySize / 8 - 42;
+                    for (int i = 0; i < data.Length; i += bloque)
+                    {
+                        byte[] parte = rsa.Encrypt(data.AsSpan(i, Math.Min(bloque, data.Length - i)).ToArray(), RSAEncryptionPadding.OaepSHA1);
+                        cifrado.Write(parte, 0, parte.Length);
+                    }
+                    return cifrado.ToArray();
+                }
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+                return null;
+            }
+        }
+
         public byte[] Decrypt(byte[] data, string publicKey, ref string error)
         {
             try
