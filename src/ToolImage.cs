@@ -292,10 +292,9 @@ namespace Syvirix.WSImagenes
                     // Store the resized and original image with the indicated format tag
                     Bitmap bitmap = ConvertToGrayscale(bmpBitmap);
                     graphics.Dispose();
+
                     bmpBitmap.Dispose();
                     bmpBitmap = bitmap;
-
-                    graphics.Dispose();
 
                     bitmapBitonal = ConvertToBitonal(bmpBitmap);
 
