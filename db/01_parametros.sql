@@ -1,5 +1,5 @@
--- Jobs 1 to 4: client parameters and configuration, file extensions, valija subproducts and
--- case folio; and the document table (DigitalizaMain) that the other jobs share.
+-- Client parameters and configuration, file extensions, valija subproducts and case folio; and
+-- the document table (DigitalizaMain) that the other files share.
 USE wsimagenes;
 
 -- Parameters of a client (expediente type): one row per name.

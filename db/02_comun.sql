@@ -1,5 +1,5 @@
--- Tables and procedures that several jobs share: batches (lotes), storage devices, the central
--- key and a document's error state. A job's own file may add columns with
+-- Tables and procedures that several classes share: batches (lotes), storage devices, the central
+-- key and a document's error state. A later file may add columns with
 -- ALTER TABLE ... ADD COLUMN IF NOT EXISTS.
 USE wsimagenes;
 

@@ -1,4 +1,4 @@
--- Job 22: answer a case (the case document and the documents under it) with its files, found by
+-- BusinessContestaExp: answer a case (the case document and the documents under it) with its files, found by
 -- its key fields, by a document and one of its fields, or its DocID by folio.
 USE wsimagenes;
 

@@ -1,4 +1,4 @@
--- Jobs 5 to 9 (BusinessWebScan, BusinessDispositivo): the document-type tree of a case type, the
+-- BusinessWebScan and BusinessDispositivo: the document-type tree of a case type, the
 -- folios, terminal and scanner settings. Devices use WEB_OBTENDVNOID* of 02_comun.sql.
 USE wsimagenes;
 

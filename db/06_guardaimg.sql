@@ -1,4 +1,4 @@
--- Jobs 10 and 11 (BusinessGuardaImg): saving a document into a batch, image status and replacement.
+-- BusinessGuardaImg: saving a document into a batch, image status and replacement.
 USE wsimagenes;
 
 -- Masks of the batch settings (LoteCFG: julian date and consecutive of a LoteID; DocIDCFG: a

@@ -1,6 +1,6 @@
--- Workflow tracking (jobs 13 to 19, 21): workflows (flujos), their states, the events that move a
--- case's instance (TK_Instancia, db/02) from one state to the next, the processes and tasks the
--- events belong to, and the teams whose users may run each event.
+-- Workflow tracking (BusinessTracking, BusinessRptInv): workflows (flujos), their states, the
+-- events that move a case's instance (TK_Instancia, db/02) from one state to the next, the
+-- processes and tasks the events belong to, and the teams whose users may run each event.
 USE wsimagenes;
 
 CREATE TABLE IF NOT EXISTS TK_Flujo (

@@ -1,4 +1,4 @@
--- Jobs 25 to 27: burner batches (backup to disc, recovery, reservations), offline requests and
+-- Burner batches (backup to disc, recovery, reservations), offline requests and
 -- batch cache validity. Batch states (Lotes.EstadoLoteID, eEstadosLote): 1 online, 2 offline,
 -- 3 copying, 4 being burned, 5 being deleted.
 USE wsimagenes;

@@ -1,4 +1,4 @@
--- Jobs 23 and 24: the viewer (BusinessVisor, BusinessTiposDoc; they stop at the licence check, but
+-- The viewer (BusinessVisor, BusinessTiposDoc; they stop at the licence check, but
 -- their procedures are complete) and storage paths and history (BusinessHSMTool).
 USE wsimagenes;
 

@@ -1,4 +1,4 @@
--- Job 28: extractor configuration (BussinesExtractor): a project's export settings for bulk
+-- Extractor configuration (BussinesExtractor): a project's export settings for bulk
 -- digitization (MEGA), its document types (1 project => N types) and their metadata fields.
 USE wsimagenes;
 

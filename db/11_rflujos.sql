@@ -1,4 +1,4 @@
--- Job 29 (RFlujos): a valija's subproducts become cases. Each case is a document of the first
+-- RFlujos: a valija's subproducts become cases. Each case is a document of the first
 -- child type of case type 3 (the non-digital valija, RFlujos.ExpIDVal), stored through
 -- BusinessHSM (WSI_InsDoc<type>), tracked in flow 3 and given a folio (TKF.FolioExpediente).
 USE wsimagenes;

@@ -1,6 +1,6 @@
--- Job 12 (BusinessSeparaLotes): split a document out of its batch into a case of another
+-- BusinessSeparaLotes: split a document out of its batch into a case of another
 -- expediente type, link it to its batch, rebuild a document of a batch. This file also holds
--- job 8's procedures (BusinessWebScan): cases in error and the descriptions of their types and states.
+-- BusinessWebScan's procedures for cases in error and the descriptions of their types and states.
 USE wsimagenes;
 
 -- Case documents recorded for the pouch (valija) when they were split out of their batch.

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Job 22: answer a case and its files (plain and encrypted with each CifradoID).</summary>
+    /// <summary>Answer a case and its files (plain and encrypted with each CifradoID).</summary>
     [Collection("db")]
     public class ContestaExpTests
     {
@@ -54,7 +54,7 @@ namespace BusinessWsImagenes.Tests
             using (Aes aes = Aes.Create())
                 Cifra(3, aes.Key, aes.IV, aes.EncryptCbc(plano, aes.IV));
 
-            // The case is saved as job 10 saves it: a batch, then each document with its path in it.
+            // The case is saved as BusinessGuardaImg saves it: a batch, then each document with its path in it.
             guarda.FnAgregarLoteTransaccional("1", ref rutaLote, ref lote, dir, "", 3, ExpId, "5");
             caso = Guarda(4001, 0, "caso.pdf", plano, 0, "77", "F-4000");
             hoja = Guarda(4002, caso, "hoja.cif", File.ReadAllBytes(cifrados[3]), 0, "firmada");

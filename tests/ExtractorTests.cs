@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Job 28: extractor configuration (project, document types, metadata).</summary>
+    /// <summary>Extractor configuration (project, document types, metadata).</summary>
     [Collection("db")]
     public class ExtractorTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Jobs 10 and 11: a document saved into a batch; image status and replacement.</summary>
+    /// <summary>A document saved into a batch; image status and replacement.</summary>
     [Collection("db")]
     public class GuardaImgTests : IDisposable
     {

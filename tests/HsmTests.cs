@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Jobs 25 to 27: burner batches, offline requests, batch cache validity.</summary>
+    /// <summary>Burner batches, offline requests, batch cache validity.</summary>
     [Collection("db")]
     public class HsmTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Jobs 1 to 4: connection, client parameters, extensions, valija.</summary>
+    /// <summary>Connection, client parameters, extensions, valija.</summary>
     [Collection("db")]
     public class ParametrosTests
     {

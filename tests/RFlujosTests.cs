@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Job 29: a valija's subproducts become cases, their documents and their tracking instances.</summary>
+    /// <summary>A valija's subproducts become cases, their documents and their tracking instances.</summary>
     [Collection("db")]
     public class RFlujosTests
     {

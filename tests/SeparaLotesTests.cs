@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Job 12: split and rebuild batches; job 8: cases in error and their descriptions.</summary>
+    /// <summary>Split and rebuild batches; cases in error and their descriptions.</summary>
     [Collection("db")]
     public class SeparaLotesTests : IDisposable
     {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Jobs 30 to 33: string encryption, images and files, storage paths, rows and XML parameters.</summary>
+    /// <summary>String encryption, images and files, storage paths, rows and XML parameters.</summary>
     public class ToolsTests
     {
         private static readonly String Carpeta = Directory.CreateTempSubdirectory("wsi-tools").FullName;

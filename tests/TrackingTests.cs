@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Jobs 13 to 21: workflow tracking, loader document state, validated-cases report.</summary>
+    /// <summary>Workflow tracking, loader document state, validated-cases report.</summary>
     [Collection("db")]
     public class TrackingTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Job 23 (the viewer, behind its licence check) and job 24 (storage paths and history).</summary>
+    /// <summary>The viewer (behind its licence check), storage paths and history.</summary>
     [Collection("db")]
     public class VisorTests
     {

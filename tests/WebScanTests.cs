@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BusinessWsImagenes.Tests
 {
-    /// <summary>Jobs 5 to 9: document-type tree, folios, catalogues and settings, devices.</summary>
+    /// <summary>Document-type tree, folios, catalogues and settings, devices.</summary>
     [Collection("db")]
     public class WebScanTests
     {
