@@ -92,7 +92,7 @@ namespace Syvirix.WSImagenes
         /// The DevNoID parameter is added only for SqlClient; other providers run the procedure
         /// with an empty parameter list.
         /// </summary>
-        private string GetRutaFisica2(int DispositivoId)
+        private string GetRutaFisica(int DispositivoId)
         {
             List<DbParameter> paramList = new List<DbParameter>();
 

@@ -196,7 +196,7 @@ namespace Syvirix.WSImagenes
             try
             {
                 // Same enrichment as GetLotesBack, but batches are selected by disc label.
-                DataSet ds = this.GetLotes1 (Etiqueta);
+                DataSet ds = this.GetLotesXEtiqueta(Etiqueta);
                 ds.Tables[0].Columns.Add(new DataColumn("pathLote", System.Type.GetType("System.String")));
                 ds.Tables[0].Columns.Add(new DataColumn("estructuraRuta", System.Type.GetType("System.String")));
                 foreach (DataRow dr in ds.Tables[0].Rows)
@@ -319,7 +319,7 @@ namespace Syvirix.WSImagenes
             }
         }
 
-        private DataSet GetLotes1(string Etiqueta)
+        private DataSet GetLotesXEtiqueta(string Etiqueta)
         {
             // Lista de parametros.
             List<DbParameter> lstParam = new List<DbParameter>();
